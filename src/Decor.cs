@@ -11,9 +11,9 @@ namespace HatHunt
         public int Count;
 
         /// <summary>
-        /// Relies on DecorType order: every value up to WizardHat counts as a top piece.
+        /// Relies on DecorType order: Pompom to Tassel, the pieces BuildDecor mounts at the tip, are top.
         /// </summary>
-        public bool IsTop => Type <= DecorType.WizardHat;
+        public bool IsTop => Type <= DecorType.Tassel;
 
         public bool Glows => Type == DecorType.Halo || Type == DecorType.Orbiters
                           || Type == DecorType.Flame || Type == DecorType.Antenna;

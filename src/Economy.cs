@@ -406,7 +406,7 @@ namespace HatHunt
                 var hatObj = HatGen.Generate(k);
                 string who = "<color=#FFD54A>" + HatManager.PlayerName(idx) + "</color>";
                 string label = "<color=" + HatGen.RarityHex(k.Rarity) + ">[" + k.Rarity + "]</color> " + hatObj.RichName();
-                bool spawned = WorldLoot.Host_SpawnHat(k, drop) != null;
+                bool spawned = WorldLoot.Host_SpawnHat(k, drop, false) != null;
                 if (!spawned) HatManager.Instance.Host_GiveHat(idx, k, FoundReason.Store);
 
                 string chat; string mine;

@@ -336,6 +336,28 @@ namespace HatHunt
         }
     }
 
+    /// <summary>
+    /// Gentle up-and-down bob of Amount metres.
+    /// </summary>
+    public class HatBob : MonoBehaviour
+    {
+        public float Amount = 0.01f;
+        Vector3 basePos;
+        float seed;
+
+        void Start()
+        {
+            basePos = transform.localPosition;
+            seed = UnityEngine.Random.value * 10f;
+        }
+
+        void Update()
+        {
+            // Rises and falls by Amount at 2 rad/s, a period of about 3.1 s.
+            transform.localPosition = basePos + Vector3.up * (Amount * Mathf.Sin(Time.time * 2f + seed));
+        }
+    }
+
     /// <summary>The effect multipliers one hat contributes while worn.</summary>
     public class HatStats
     {

@@ -694,6 +694,17 @@ namespace HatHunt {
             HatInteraction.Flash("Booth moved here.", 2.5f);
         }
 
+        // Reads the "x,y,z,facingDeg" PlaceHere writes; false for anything else, such as the default "".
+        static bool TryParse(string s, out Vector3 pos, out float yaw) {
+            pos = Vector3.zero; yaw = 0f;
+            var p = s.Split(',');
+            var inv = CultureInfo.InvariantCulture;
+            if (p.Length != 4 || !float.TryParse(p[0], NumberStyles.Float, inv, out float x) || !float.TryParse(p[1], NumberStyles.Float, inv, out float y)
+                || !float.TryParse(p[2], NumberStyles.Float, inv, out float z) || !float.TryParse(p[3], NumberStyles.Float, inv, out yaw)) return false;
+            pos = new Vector3(x, y, z);
+            return true;
+        }
+
         // ---------------------- the shop's theme song ----------------------
 
         void SetupSong() {

@@ -284,7 +284,7 @@ namespace HatHunt
                 hat.Signature = BuildSignature(hat);
                 return hat;
             }
-            if ((int)hat.Design.Anime != (int)AnimeHat.None) {
+            if (hat.Design.Anime != AnimeBase.None) {
                 // the second decor may add a word; colour defers to it like Pattern does
                 string mountWord = hat.Design.Decors.Count > 1 ? HatDesign.AnimeDecorWord(hat.Design.Decors[1].Type) : null;
                 if (mountWord != null) parts.Add(mountWord);

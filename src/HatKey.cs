@@ -24,5 +24,17 @@ namespace HatHunt
         /// value 2 and serial 3 give "12,2,3".
         /// </summary>
         public string Serialize() => Seed.ToString(CultureInfo.InvariantCulture) + "," + (int)Rarity + "," + Serial.ToString(CultureInfo.InvariantCulture);
+
+        /// <summary>Reads back what Serialize writes; false for a line that isn't one.</summary>
+        public static bool TryParse(string s, out HatKey k)
+        {
+            k = default;
+            string[] p = s.Split(',');
+            var inv = CultureInfo.InvariantCulture;
+            if (p.Length != 3 || !int.TryParse(p[0], NumberStyles.Integer, inv, out int seed) || !byte.TryParse(p[1], NumberStyles.Integer, inv, out byte r)
+                || !int.TryParse(p[2], NumberStyles.Integer, inv, out int serial)) return false;
+            k = new HatKey(seed, (Rarity)r, serial);
+            return true;
+        }
     }
 }

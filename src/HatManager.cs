@@ -516,7 +516,7 @@ namespace HatHunt
         }
 
         /// <summary>Called after the host has spawned new scrap: clears the old marks and, if there is
-        /// loose scrap on the level, spawns the level's hat loot with the crew's combined fortune.</summary>
+        /// loose scrap on the level, hides hats in some of it and spawns the level's hat loot with the crew's fortune.</summary>
         public void Host_OnScrapSpawned()
         {
             if (!HatNet.IsHost) return;
@@ -535,6 +535,16 @@ namespace HatHunt
             }
 
             if (spawned.Count == 0) { HatNet.ToAll("HatHunt.Marked", MarkedPayload()); return; }
+
+            // Hidden hats: a level's hat count (HatsPerMoonMin..Max, rolled as the level loot rolls
+            // it), each in a different piece of loose scrap picked at random.
+            int hide = Mathf.Min(spawned.Count, rng.Next(Mathf.Max(0, Plugin.CfgHatsMin.Value), Mathf.Max(Plugin.CfgHatsMin.Value, Plugin.CfgHatsMax.Value) + 1));
+            for (int i = 0; i < hide; i++)
+            {
+                int j = rng.Next(i, spawned.Count);
+                GrabbableObject pick = spawned[j]; spawned[j] = spawned[i]; spawned[i] = pick;
+                marked.Add(pick.NetworkObject.NetworkObjectId);
+            }
 
             // Sum of every worn hat's fortune, not just one player's.
             float fortune = 0f;
@@ -636,7 +646,7 @@ namespace HatHunt
         public static int PlayerIndexOf(ulong clientId) { return PlayerIndexForClient(clientId); }
 
         /// <summary>Announce a hat for a player to everyone.</summary>
-        public void Host_GiveHat(int playerIdx, HatKey key, FoundReason reason, string extra)
+        public void Host_GiveHat(int playerIdx, HatKey key, FoundReason reason, string extra = null)
         {
             Plugin.Log.LogInfo("HatHunt: gave hat " + key.Serialize() + " to player " + playerIdx + " (" + reason + ")");
             HatNet.ToAll("HatHunt.Found", HatNet.Build(w =>

@@ -204,6 +204,29 @@ namespace HatHunt
             return s;
         }
 
+        /// <summary>
+        /// The bounds of the model's meshes in space's local frame, from all eight corners of each
+        /// mesh's bounds (as HatItem.FitToModel measures). False when there is nothing to measure.
+        /// </summary>
+        public static bool LocalBounds(Transform model, Transform space, out Bounds b)
+        {
+            b = new Bounds();
+            bool first = false;
+            var toLocal = space.worldToLocalMatrix;
+            foreach (var r in model.GetComponentsInChildren<Renderer>(true))
+            {
+                var mf = r.GetComponent<MeshFilter>(); if (mf == null || mf.sharedMesh == null) continue;
+                var mb = mf.sharedMesh.bounds;
+                var m = toLocal * r.transform.localToWorldMatrix;
+                for (int i = 0; i < 8; i++)
+                {
+                    Vector3 p = m.MultiplyPoint3x4(mb.center + Vector3.Scale(mb.extents, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1)));
+                    if (!first) { b = new Bounds(p, Vector3.zero); first = true; } else b.Encapsulate(p);
+                }
+            }
+            return first;
+        }
+
         private void Build(string name, Vector3 pos, int w, int h, bool pedestal)
         {
             Root = new GameObject("HatHunt_" + name);

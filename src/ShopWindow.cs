@@ -711,7 +711,7 @@ namespace HatHunt
         {
             HatDesign d = hat.Design;
             // A wig style wins over an anime style, and "Hat" is left only when both are None.
-            string kind = d.Wig != WigStyle.None ? "Wig - " + Nice(d.Wig.ToString()) : d.Anime != AnimeStyle.None ? "Anime hat - " + Nice(d.Anime.ToString()) : "Hat";
+            string kind = d.Wig != WigStyle.None ? "Wig - " + Nice(d.Wig.ToString()) : d.Anime != AnimeBase.None ? "Anime hat - " + Nice(d.Anime.ToString()) : "Hat";
             return kind + "  <color=#777777>|</color>  " + HatDesign.SurfaceName(d.CrownSurface);
         }
 

@@ -61,7 +61,7 @@ namespace HatHunt
                 Color col = baseCol[i];
                 Color emis = baseEmis[i];
 
-                if ((Anim & HatAnim.PanelCycle) != 0)
+                if ((Anim & HatAnim.Prismatic) != 0)
                 {
                     // The hue cycles every 12.5 s, and each further material index is shifted by
                     // 0.05 of the hue wheel.
@@ -69,7 +69,7 @@ namespace HatHunt
                     col = new Color(col.r * hc.r, col.g * hc.g, col.b * hc.b, col.a);
                     emis += hc * 0.35f;
                 }
-                if ((Anim & HatAnim.Glow) != 0)
+                if ((Anim & HatAnim.Pulse) != 0)
                 {
                     // The pulse is 0 to 1, so the added glow ranges from 0.25 to 1.85 times Glow,
                     // with a period of about 2.9 s.
@@ -78,12 +78,12 @@ namespace HatHunt
                 }
                 // Materials are only written when color animation is on, so other materials keep
                 // their own values.
-                if ((Anim & (HatAnim.Glow | HatAnim.PanelCycle)) != 0)
+                if ((Anim & (HatAnim.Pulse | HatAnim.Prismatic)) != 0)
                 {
                     if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", col);
                     if (m.HasProperty("_EmissiveColor")) m.SetColor("_EmissiveColor", emis);
                 }
-                if ((Anim & HatAnim.TextureDrift) != 0 && m.HasProperty("_BaseColorMap"))
+                if ((Anim & HatAnim.Scroll) != 0 && m.HasProperty("_BaseColorMap"))
                     m.SetTextureOffset("_BaseColorMap", new Vector2(t * 0.025f, 0f));
             }
 
@@ -91,7 +91,7 @@ namespace HatHunt
             {
                 Vector3 pos = Vector3.zero;
                 Quaternion rot = Quaternion.identity;
-                if ((Anim & HatAnim.Bob) != 0)
+                if ((Anim & HatAnim.Float) != 0)
                 {
                     // Bob height ranges from 0.006 to 0.022 m, with yaw swinging ±8°.
                     pos.y = 0.014f + Mathf.Sin(t * 2f) * 0.008f;
