@@ -155,7 +155,7 @@ namespace HatHunt
         private static void Hide()
         {
             // A standing flash keeps showing even when the player looks away
-            if (Time.time < flashUntil && root != null && FlashText != null) {
+            if (Time.time < flashUntil && FlashText != null) {
                 Show(FlashText, -1f);
                 return;
             }
