@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using BepInEx;
+using HatHunt.Example;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -24,6 +25,19 @@ namespace HatHunt.Tests
             Assert.Contains(NetPrefabs.HatItemProps, sor.allItemsList.itemsList);
             Assert.Contains(NetPrefabs.CrateItemProps, sor.allItemsList.itemsList);
             Assert.Contains(sor.unlockablesList.unlockables, u => u.unlockableName == "Hat Rack");
+        }
+
+        // A second StartOfRound wake (a reload) finds the items and the Hat Rack already listed.
+        [Fact]
+        public void WakingTheShipAgainAddsNothingTwice()
+        {
+            Host.Run("takeoff");
+            Host.Run("reload");
+            var sor = StartOfRound.Instance;
+            Assert.Single(sor.allItemsList.itemsList, i => i == NetPrefabs.HatItemProps);
+            Assert.Single(sor.allItemsList.itemsList, i => i == NetPrefabs.CrateItemProps);
+            Assert.Single(sor.unlockablesList.unlockables, u => u.unlockableName == "Hat Rack");
+            Assert.Equal("Hat Rack", sor.unlockablesList.unlockables[NetPrefabs.RackUnlockableId].unlockableName);
         }
     }
 }
