@@ -93,7 +93,7 @@ namespace HatHunt
             return chimes[ri];
         }
 
-        private static AudioClip Make(string name, float seconds, System.Func<float, float> wave)
+        internal static AudioClip Make(string name, float seconds, System.Func<float, float> wave)
         {
             int n = (int)(Rate * seconds);
             var data = new float[n];

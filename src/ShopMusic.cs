@@ -53,7 +53,7 @@ namespace HatHunt
                            7, 11, 14, 11, 7, 11, 14, 17,   12, 7, 3, 0, -1, -1, -1, -1 };
             int[] bass = { -12, -7, -17, -12 };
             const float step = 0.25f;
-            return ShopSfx.Make("hh_shop_music", lead.Length * step, t =>
+            return CrateSfx.Make("hh_shop_music", lead.Length * step, t =>
             {
                 int s = Mathf.Min((int)(t / step), lead.Length - 1);
                 float lt = t - s * step;

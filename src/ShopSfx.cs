@@ -6,7 +6,6 @@ namespace HatHunt
     public static class ShopSfx
     {
         private static AudioClip tick, deny;
-        private const int Rate = 44100;
 
         // A short bright tick for tabs and scrolling.
         public static AudioClip Tick
@@ -14,7 +13,7 @@ namespace HatHunt
             get
             {
                 if (tick == null)
-                    tick = Make("hh_tick", 0.06f, t => Mathf.Sin(t * 2 * Mathf.PI * 1800f) * Mathf.Exp(-t * 90f) * 0.5f);
+                    tick = CrateSfx.Make("hh_tick", 0.06f, t => Mathf.Sin(t * 2 * Mathf.PI * 1800f) * Mathf.Exp(-t * 90f) * 0.5f);
                 return tick;
             }
         }
@@ -25,7 +24,7 @@ namespace HatHunt
             get
             {
                 if (deny == null)
-                    deny = Make("hh_deny", 0.32f, t =>
+                    deny = CrateSfx.Make("hh_deny", 0.32f, t =>
                     {
                         float lt = t < 0.16f ? t : t - 0.16f;
                         float f = t < 0.16f ? 220f : 165f;
@@ -39,17 +38,5 @@ namespace HatHunt
 
         // A purchase rings the crates' common chime (two bright notes).
         public static AudioClip Buy => CrateSfx.Chime(Rarity.Common);
-
-        // CrateSfx.Make's twin (that one is private); ShopMusic makes its tune with it too.
-        internal static AudioClip Make(string name, float seconds, System.Func<float, float> wave)
-        {
-            int n = (int)(Rate * seconds);
-            var data = new float[n];
-            for (int i = 0; i < n; i++)
-                data[i] = Mathf.Clamp(wave(i / (float)Rate), -1f, 1f);
-            var clip = AudioClip.Create(name, n, 1, Rate, false);
-            clip.SetData(data, 0);
-            return clip;
-        }
     }
 }
