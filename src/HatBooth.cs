@@ -681,9 +681,9 @@ namespace HatHunt {
                 HatInteraction.Flash("Stand outside at the Company to place the booth.", 3f); return;
             }
             var inv = CultureInfo.InvariantCulture;
-            // The booth goes 1.8 m behind the player and faces them. The facing can exceed 360,
+            // The booth goes 1.8 m in front of the player and faces them. The facing can exceed 360,
             // which Euler accepts.
-            var pos = p.transform.position - p.transform.forward * 1.8f;
+            var pos = p.transform.position + p.transform.forward * 1.8f;
             float face = p.transform.eulerAngles.y + 180f;
             // Invariant culture keeps the separators readable by TryParse; for example, 12.345 is
             // written as "12.35".
