@@ -695,7 +695,7 @@ namespace HatHunt {
         }
 
         // Reads the "x,y,z,facingDeg" PlaceHere writes; false for anything else, such as the default "".
-        static bool TryParse(string s, out Vector3 pos, out float yaw) {
+        internal static bool TryParse(string s, out Vector3 pos, out float yaw) {
             pos = Vector3.zero; yaw = 0f;
             var p = s.Split(',');
             var inv = CultureInfo.InvariantCulture;

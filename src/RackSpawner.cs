@@ -1,4 +1,3 @@
-using System.Globalization;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -88,14 +87,7 @@ namespace HatHunt
         static void Spot(StartOfRound sor, out Vector3 local, out float yaw)
         {
             Transform ship = sor.elevatorTransform;
-            string[] p = Plugin.CfgRackSpot.Value.Split(',');
-            var inv = CultureInfo.InvariantCulture;
-            if (p.Length == 4 && float.TryParse(p[0], NumberStyles.Float, inv, out float x) && float.TryParse(p[1], NumberStyles.Float, inv, out float y)
-                && float.TryParse(p[2], NumberStyles.Float, inv, out float z) && float.TryParse(p[3], NumberStyles.Float, inv, out yaw))
-            {
-                local = new Vector3(x, y, z);
-                return;
-            }
+            if (HatBooth.TryParse(Plugin.CfgRackSpot.Value, out local, out yaw)) return;
             var term = Object.FindObjectOfType<Terminal>();
             Vector3 at = term != null ? term.transform.position + term.transform.right * NetPrefabs.RackScale : ship.position;
             if (Physics.Raycast(at + Vector3.up * NetPrefabs.RackHalfHeight, Vector3.down, out RaycastHit hit, NetPrefabs.RackHalfHeight * 2f,
