@@ -81,6 +81,11 @@ public class GrabbableObject : NetworkBehaviour
             if (!h.collider.transform.IsChildOf(transform)) best = Mathf.Min(best, h.distance);
         if (best < float.MaxValue)
             transform.position += Vector3.up * (0.05f - best + (itemProperties != null ? itemProperties.verticalOffset : 0f));
+        // Where it comes to rest tells whether it lies in the ship's room.
+        var room = StartOfRound.Instance != null ? StartOfRound.Instance.shipInnerRoomBounds : null;
+        if (room == null) return;
+        Vector3 p = room.transform.InverseTransformPoint(transform.position) - room.center;
+        isInShipRoom = isInElevator = Mathf.Abs(p.x) <= room.size.x / 2f && Mathf.Abs(p.y) <= room.size.y / 2f && Mathf.Abs(p.z) <= room.size.z / 2f;
     }
 
     // The item's own use; the base item has none.
