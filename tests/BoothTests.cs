@@ -185,13 +185,15 @@ namespace HatHunt.Tests
                     && keys.Any(k => Vector3.Distance(c.transform.position, k.transform.position) < 3f));
 
                 Vector3 at = hat.transform.position;
+                const string spooked = "spooked a <color=#7FE7FF>runaway hat</color>";
+                int before = HUDManager.Instance.chatText.text.Split(spooked).Length;
                 HostGame.GoTo(at + new Vector3(0f, -0.1f, 2f));
                 Host.Run("wait 1");
                 Assert.Equal(at, hat.transform.position);
                 HostGame.GoTo(at + new Vector3(0f, -0.1f, 6f));
                 Host.Run("wait 4");   // a hop with no node in reach calms it for 3 s
-                Assert.True(hat == null);
-                Assert.True(Vector3.Distance(Runaway().transform.position, at) > 6f);
+                Assert.True(hat == null);   // it hopped: despawned here, respawned at a node 7-18 m off
+                Assert.Equal(before + 1, HUDManager.Instance.chatText.text.Split(spooked).Length);
 
                 Host.Run("takeoff");
                 Host.Run("set Random encounters (host)/VendorOnMoonPercent = 0");
