@@ -340,8 +340,9 @@ namespace HatHunt
         public static void Host_SendStock(ulong client)
         {
             if (!HatNet.IsHost) return;
-            Host_EnsureStock();
-            HatNet.ToClient("HatHunt.Stock", client, StockPayload());
+            // New stock goes to everyone, so no one keeps yesterday's stock and slot numbers.
+            if (Host_EnsureStock()) HatNet.ToAll("HatHunt.Stock", StockPayload());
+            else HatNet.ToClient("HatHunt.Stock", client, StockPayload());
         }
 
         // -------------------------------------------------------------- buying

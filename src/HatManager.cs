@@ -280,7 +280,9 @@ namespace HatHunt
             catch (Exception e)
             {
                 Plugin.Log.LogError(e);
-                // Dropping the reference makes the next UpdateHud call CreateSlot again.
+                // Destroying the slot and dropping the reference makes the next UpdateHud call
+                // CreateSlot again.
+                if (slot != null) Destroy(slot);
                 slot = null;
             }
         }

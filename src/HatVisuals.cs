@@ -198,7 +198,7 @@ namespace HatHunt
 
         public static Mesh Torus(float major, float minor, int segA = 32, int segB = 10)
         {
-            string key = "t" + major + "_" + minor;
+            string key = "t" + major + "_" + minor + "_" + segA + "_" + segB;
             if (meshCache.TryGetValue(key, out Mesh cached) && cached != null) return cached;
 
             List<Vector3> v = new List<Vector3>();

@@ -98,13 +98,14 @@ namespace HatHunt
             }
             // The stage only renders while the panel is visible.
             if (studio != null) studio.Active = alpha > 0.001f;
-            // The clone is dropped only after the fade finishes. Nothing recaptures until Show is
-            // called again.
+            // The clone is dropped only after the fade finishes. While showing time remains (the
+            // panel was only hidden), a new capture is scheduled so the panel returns.
             if (alpha <= 0.001f && !show && captured)   // faded fully out — drop the clone
             {
                 studio.Clear();
                 captured = false;
                 shownHat = null;
+                if (Time.unscaledTime < showUntil) captureAt = Time.unscaledTime;
             }
         }
 

@@ -9,12 +9,12 @@ namespace HatHunt
     {
         /// <summary>
         /// Runs on every peer that calls the RPC, but only the host reacts. Exceptions are
-        /// swallowed so the game's call still completes.
+        /// logged and swallowed so the game's call still completes.
         /// </summary>
         static void Postfix(int unlockableID)
         {
             try { if (HatNet.IsHost) RackSpawner.OnRetrievedOnServer(unlockableID); }
-            catch { }
+            catch (System.Exception e) { Plugin.Log.LogError("rack: " + e); }
         }
     }
 }

@@ -96,6 +96,9 @@ namespace HatHunt
                 // into the messaging manager.
                 try
                 {
+                    // Host-to-client messages count only when the server sent them, so a client
+                    // can't make the host run client-side logic such as a grant.
+                    if (FromHost.Contains(name) && sender != NetworkManager.ServerClientId) return;
                     var data = ReadPayload(reader);
                     // Ignore messages that raced plugin/lobby initialisation.
                     if (HatManager.Instance == null) return;
@@ -220,6 +223,9 @@ namespace HatHunt
         {
             return new System.IO.BinaryReader(new System.IO.MemoryStream(data));
         }
+
+        static readonly System.Collections.Generic.HashSet<string> FromHost = new System.Collections.Generic.HashSet<string>
+            { MsgWearSync, MsgFound, MsgMarked, MsgStock, MsgGrant, MsgNotice, MsgItemData, MsgChat, MsgEncounter, MsgSellOk };
 
         /// <summary>
         /// Single table for both the network path (EnsureRegistered) and the local path (Dispatch).

@@ -323,7 +323,7 @@ namespace HatHunt
             // C# % keeps the sign of the left side, so the second modulo wraps negatives. With n =
             // 5, stepping left from 0 gives ((-1 % 5) + 5) % 5 = 4, the last entry.
             sel = ((sel + dir) % n + n) % n;
-            holdT = 0f;
+            holdT = 0f; needRelease = true;
             // Moving also drops the hold, so a hold can't carry from one entry to the next.
             buildAt = Time.unscaledTime + 0.1f;   // scrolling fast builds one model at the end, not one per step
             PlaySfx(ShopSfx.Tick, 0.6f);

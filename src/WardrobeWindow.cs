@@ -294,7 +294,7 @@ namespace HatHunt
                     listSig = null; RebuildList();
                     // A filter change always goes back to the no-hat slot and builds the preview
                     // 50 ms later.
-                    sel = 0;
+                    sel = 0; RememberSelection();
                     carouselStart = -1; shownId = null;
                     buildAt = Time.unscaledTime + 0.05f;
                     Tick(0.8f);
@@ -488,7 +488,7 @@ namespace HatHunt
             if (prev.HasValue)
             {
                 int idx = Collection.Hats.IndexOf(prev.Value);
-                int p = entries.IndexOf(idx);
+                int p = idx >= 0 ? entries.IndexOf(idx) : -1;
                 sel = p >= 0 ? p : Mathf.Clamp(sel, 0, entries.Count - 1);
             }
             else sel = Mathf.Clamp(sel, 0, entries.Count - 1);
