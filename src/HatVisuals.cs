@@ -454,10 +454,10 @@ namespace HatHunt
                         bool flop = (folded && side < 0) || ((int)(dec.Angle * 10f) % 3 == 2 && side > 0);
                         // A second joint 0.12 up the ear; a 70-degree bend there makes the floppy
                         // tip.
-                        Transform tip2 = Pivot(piv, "tip", new Vector3(0f, 0.12f * s, 0f), Quaternion.Euler(flop ? 70f : 0f, 0f, 0f));
-                        Part(tip2, SphereMesh, mat, new Vector3(0f, 0.05f * s, 0f), Quaternion.identity,
+                        Transform earTip = Pivot(piv, "tip", new Vector3(0f, 0.12f * s, 0f), Quaternion.Euler(flop ? 70f : 0f, 0f, 0f));
+                        Part(earTip, SphereMesh, mat, new Vector3(0f, 0.05f * s, 0f), Quaternion.identity,
                             new Vector3(0.044f, 0.11f * s, 0.02f));
-                        Part(tip2, SphereMesh, innerMat, new Vector3(0f, 0.05f * s, 0.006f), Quaternion.identity,
+                        Part(earTip, SphereMesh, innerMat, new Vector3(0f, 0.05f * s, 0.006f), Quaternion.identity,
                             new Vector3(0.025f, 0.08f * s, 0.011f));
                     }
                     return 0.2f * s;
@@ -543,7 +543,7 @@ namespace HatHunt
                     Vector3 center = d.Surface(d.HeadAnchored ? 0.45f : 0.2f, a3, 1.08f) + Vector3.down * 0.02f;
                     Transform piv3 = Pivot(t, "foxMask", center, Quaternion.LookRotation(d3, up) * Quaternion.Euler(0f, 0f, side3 * 12f));
                     // face shell and snout
-                    Material orange = GetMaterial(new Color(0.9f, 0.1f, 0.15f), 0f, 0.5f);
+                    Material red = GetMaterial(new Color(0.9f, 0.1f, 0.15f), 0f, 0.5f);
                     Part(piv3, SphereMesh, mat, Vector3.zero, Quaternion.identity, new Vector3(0.10f, 0.115f, 0.045f) * s);
                     Part(piv3, SphereMesh, mat, new Vector3(0f, -0.03f, 0.02f) * s, Quaternion.identity,
                         new Vector3(0.05f, 0.05f, 0.06f) * s);
@@ -556,12 +556,12 @@ namespace HatHunt
                         Part(piv3, CubeMesh, darkPad, new Vector3(ear * 0.022f, 0.012f, 0.022f) * s,
                             Quaternion.Euler(0f, 0f, ear * 20f), new Vector3(0.026f, 0.006f, 0.004f) * s);
                         // stripes under the eyes
-                        Part(piv3, CubeMesh, orange, new Vector3(ear * 0.035f, -0.012f, 0.019f) * s,
+                        Part(piv3, CubeMesh, red, new Vector3(ear * 0.035f, -0.012f, 0.019f) * s,
                             Quaternion.Euler(0f, 0f, -ear * 25f), new Vector3(0.022f, 0.005f, 0.004f) * s);
-                        Part(piv3, CubeMesh, orange, new Vector3(ear * 0.035f, -0.022f, 0.018f) * s,
+                        Part(piv3, CubeMesh, red, new Vector3(ear * 0.035f, -0.022f, 0.018f) * s,
                             Quaternion.Euler(0f, 0f, -ear * 25f), new Vector3(0.018f, 0.005f, 0.004f) * s);
                     }
-                    Part(piv3, SphereMesh, orange, new Vector3(0f, 0.035f, 0.022f) * s, Quaternion.identity, new Vector3(0.012f, 0.018f, 0.006f) * s);
+                    Part(piv3, SphereMesh, red, new Vector3(0f, 0.035f, 0.022f) * s, Quaternion.identity, new Vector3(0.012f, 0.018f, 0.006f) * s);
                     return 0f;
 
                 case DecorType.SweatDrop:
@@ -600,15 +600,15 @@ namespace HatHunt
                         // A ring of radius 0.17 around the tip with a small vertical wave (three
                         // waves per turn); each heart faces outward. A Count of 0 draws nothing.
                         Vector3 local = new Vector3(Mathf.Cos(a), 0.2f * Mathf.Sin(a * 3f), Mathf.Sin(a)) * 0.17f;
-                        Transform h2 = Pivot(piv6, "heart", local,
+                        Transform heartPivot = Pivot(piv6, "heart", local,
                             Quaternion.LookRotation(new Vector3(local.x, 0f, local.z).normalized, up));
-                        Part(h2, SphereMesh, heart, new Vector3(-0.009f, 0.006f, 0f), Quaternion.identity,
+                        Part(heartPivot, SphereMesh, heart, new Vector3(-0.009f, 0.006f, 0f), Quaternion.identity,
                             new Vector3(0.022f, 0.022f, 0.012f));
-                        Part(h2, SphereMesh, heart, new Vector3(0.009f, 0.006f, 0f), Quaternion.identity,
+                        Part(heartPivot, SphereMesh, heart, new Vector3(0.009f, 0.006f, 0f), Quaternion.identity,
                             new Vector3(0.022f, 0.022f, 0.012f));
-                        Part(h2, CubeMesh, heart, new Vector3(0f, -0.005f, 0f), Quaternion.Euler(0f, 0f, 45f),
+                        Part(heartPivot, CubeMesh, heart, new Vector3(0f, -0.005f, 0f), Quaternion.Euler(0f, 0f, 45f),
                             new Vector3(0.022f, 0.022f, 0.011f));
-                        h2.gameObject.AddComponent<HatBob>().Amount = 0.01f;
+                        heartPivot.gameObject.AddComponent<HatBob>().Amount = 0.01f;
                     }
                     piv6.gameObject.AddComponent<HatSpin>().Speed = 40f;
                     return 0.05f;
@@ -986,14 +986,14 @@ namespace HatHunt
             // The whole rack is scaled by 1.35 after merging.
             for (int i = 0; i < verts.Count; i++)
                 verts[i] *= 1.35f;
-            Mesh m2 = new Mesh { name = "HatHunt_RackGhost" };
-            m2.SetVertices(verts);
-            m2.SetTriangles(tris, 0);
-            m2.RecalculateNormals();
-            m2.RecalculateBounds();
+            Mesh mesh = new Mesh { name = "HatHunt_RackGhost" };
+            mesh.SetVertices(verts);
+            mesh.SetTriangles(tris, 0);
+            mesh.RecalculateNormals();
+            mesh.RecalculateBounds();
             // A new, uncached mesh on every call. Normals are recomputed because the merged
             // vertices carry none.
-            return m2;
+            return mesh;
         }
 
         // --- stalls ------------------------------------------------------
@@ -1533,16 +1533,16 @@ namespace HatHunt
                 uvv[i] = uv.Length > 0 ? uv[tri[i]] : Vector2.zero;
                 tt[i] = i;
             }
-            Mesh h = new Mesh { name = m.name + "_flat" };
-            if (vv.Length > 65000) h.indexFormat = IndexFormat.UInt32;
-            h.vertices = vv;
-            h.uv = uvv;
-            h.triangles = tt;
-            h.RecalculateNormals();
-            h.RecalculateBounds();
-            SafeTangents(h);
+            Mesh flat = new Mesh { name = m.name + "_flat" };
+            if (vv.Length > 65000) flat.indexFormat = IndexFormat.UInt32;
+            flat.vertices = vv;
+            flat.uv = uvv;
+            flat.triangles = tt;
+            flat.RecalculateNormals();
+            flat.RecalculateBounds();
+            SafeTangents(flat);
             if (!IsSharedMesh(m)) UnityEngine.Object.Destroy(m);
-            return h;
+            return flat;
         }
 
         /// <summary>
@@ -1679,9 +1679,9 @@ namespace HatHunt
                 if (ch > 0f)
                 {
                     // rounded cap: 5 more rings curving in from the last ring and up by CapHeight
-                    int col = (rowsDone - 1) * row;
+                    int lastRingStart = (rowsDone - 1) * row;
                     // Copies the last profile ring; every cap ring is built from these points.
-                    List<Vector3> lastRing = v.GetRange(col, row);
+                    List<Vector3> lastRing = v.GetRange(lastRingStart, row);
                     for (int b = 1; b <= 5; b++)
                     {
                         // Each cap ring follows a quarter circle: cos pulls the ring in toward the
