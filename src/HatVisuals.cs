@@ -467,8 +467,7 @@ namespace HatHunt
                     {
                         float a = side * 0.5f;
                         Vector3 dir = new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a));
-                        Vector3 bp = d.Surface(d.HeadAnchored ? 0.82f : 0.6f, a, 0.98f);
-                        Vector3 p = bp;
+                        Vector3 p = d.Surface(d.HeadAnchored ? 0.82f : 0.6f, a, 0.98f);
                         float r = 0.02f * s;
                         // Three cones, each at 65% of the previous radius, with the last ending in
                         // a point. Each starts 0.026 along the previous one's direction.
