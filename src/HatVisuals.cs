@@ -984,7 +984,7 @@ namespace HatHunt
                 add(CubeMesh, new Vector3(0f, 1.45f, 0f), Quaternion.Euler(0f, i * 45f, 0f), new Vector3(0.7f, 0.04f, 0.04f));
             // The whole rack is scaled by 1.35 after merging.
             for (int i = 0; i < verts.Count; i++)
-                verts[i] *= 1.35f;
+                verts[i] *= HatRack.VisualScale;
             Mesh mesh = new Mesh { name = "HatHunt_RackGhost" };
             mesh.SetVertices(verts);
             mesh.SetTriangles(tris, 0);
