@@ -2849,17 +2849,17 @@ namespace HatHunt
             // t[2] may be plain, metal, glow or a SurfaceKind name in any case. An unknown name
             // gives Canvas. A line too short to have t[2] throws, and BuildVendor logs and skips
             // it.
-            string how = t[2];
+            string kind = t[2];
             Color c = new Color(VF(t, 3), VF(t, 4), VF(t, 5));
-            float smooth = VF(t, 6, 0.4f), metal = VF(t, 7);
-            switch (how)
+            float smooth = VF(t, 6, 0.4f), emission = VF(t, 7);
+            switch (kind)
             {
                 case "plain": m = PlainMaterial("vendor_" + key, c, 0f, smooth, 0f); break;
                 case "metal": m = PlainMaterial("vendor_" + key, c, 0f, smooth, 0.95f); break;
-                case "glow": m = PlainMaterial("vendor_" + key, c, metal <= 0f ? 3f : metal, 0.5f, 0f); break;
+                case "glow": m = PlainMaterial("vendor_" + key, c, emission <= 0f ? 3f : emission, 0.5f, 0f); break;
                 default:
                     SurfaceKind surf;
-                    try { surf = (SurfaceKind)Enum.Parse(typeof(SurfaceKind), how, true); }
+                    try { surf = (SurfaceKind)Enum.Parse(typeof(SurfaceKind), kind, true); }
                     catch { surf = SurfaceKind.Canvas; }
                     m = PropMaterial("vendor_" + key, surf, c, smooth);
                     break;
