@@ -2772,17 +2772,17 @@ namespace HatHunt
                     float x = Mathf.Sin(th) * Mathf.Cos(ph);
                     float y = Mathf.Cos(th);
                     float z = Mathf.Sin(th) * Mathf.Sin(ph);
-                    // side weights the lower half and back2 the upper half; both are 0 at the
+                    // side weights the lower half and backWeight the upper half; both are 0 at the
                     // equator.
                     float side = Mathf.Max(0f, -y);
-                    float back2 = Mathf.Max(0f, y);
+                    float backWeight = Mathf.Max(0f, y);
                     // The jaw narrows x most at the bottom: at the lowest pole rx = 1 - jaw.
                     float rx = 1f - jaw * side * side;
                     // Negative z is the back of the head: it is widened by back in the upper half
                     // and pulled in by up to 28% toward the bottom. Positive z is the face: it is
                     // shrunk by 6% near the equator, and chin pushes the lower front out in
                     // proportion to side cubed.
-                    float zs = z <= 0f ? z * (1f + back * back2 - 0.28f * side) : z * (1f - 0.06f * (1f - side)) + chin * side * side * side * z;
+                    float zs = z <= 0f ? z * (1f + back * backWeight - 0.28f * side) : z * (1f - 0.06f * (1f - side)) + chin * side * side * side * z;
                     // Halved to a head one unit in diameter; the lower half is also stretched up
                     // to 4% vertically.
                     v[i * row + j] = new Vector3(x * rx * 0.5f, y * (1f + 0.04f * side) * 0.5f, zs * 0.5f);
