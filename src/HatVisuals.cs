@@ -3350,8 +3350,8 @@ namespace HatHunt
                     float dy = wy - crown.y;
                     if (Mathf.Abs(dy) > R) continue;
                     float half = Mathf.Sqrt(R * R - dy * dy);
-                    bool thin = wy >= front;
-                    float cut = thin ? 0f : Mathf.Min(half, 0.085f);
+                    bool fullWidth = wy >= front;
+                    float cut = fullWidth ? 0f : Mathf.Min(half, 0.085f);
                     // The colour blends from main at the top to alt, reaching alt 1.6 R below the
                     // top.
                     float h = Mathf.Clamp01((crown.y + R - wy) / (R * 1.6f));
