@@ -2919,10 +2919,10 @@ namespace HatHunt
                             mats[t[1]] = VendorMaterial(def.Key, t);
                             break;
                         case "pivot":
-                            if (parts.TryGetValue(t[2], out Transform pp))
+                            if (parts.TryGetValue(t[2], out Transform pivotParent))
                             {
                                 Transform piv = new GameObject(t[1]).transform;
-                                piv.SetParent(pp, false);
+                                piv.SetParent(pivotParent, false);
                                 // The pivot pose is given in root space and converted to world
                                 // after parenting.
                                 piv.position = root.TransformPoint(new Vector3(VF(t, 3), VF(t, 4), VF(t, 5)));
