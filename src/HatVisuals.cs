@@ -3254,8 +3254,8 @@ namespace HatHunt
                         Vector3 outward = new Vector3(Mathf.Sin(a), 0f, Mathf.Cos(a));
                         Vector3 where = d.Surface(band, a, 0.95f);
                         // spikes higher up point more upward
-                        Vector3 h = (up * (0.6f + band) + outward * 0.8f + Vector3.back * 0.3f).normalized;
-                        Cone(t, i % 3 != 0 ? solid : tip, where, h, 0.035f, 0f, (0.09f + 0.06f * (float)sr.NextDouble()) * len);
+                        Vector3 spikeDir = (up * (0.6f + band) + outward * 0.8f + Vector3.back * 0.3f).normalized;
+                        Cone(t, i % 3 != 0 ? solid : tip, where, spikeDir, 0.035f, 0f, (0.09f + 0.06f * (float)sr.NextDouble()) * len);
                     }
                     break;
                 case WigStyle.Buns:
