@@ -1926,8 +1926,7 @@ namespace HatHunt
 
         static Transform Pivot(Transform parent, string name, Vector3 pos, Quaternion rot)
         {
-            GameObject g = new GameObject(name);
-            Transform t = g.transform;
+            Transform t = new GameObject(name).transform;
             t.SetParent(parent, false);
             t.localPosition = pos;
             t.localRotation = rot;
@@ -3198,8 +3197,7 @@ namespace HatHunt
                     for (int side = -1; side <= 1; side += 2)
                     {
                         Vector3 t0 = d.Surface(0.45f, side * 2f, 1f);
-                        Vector3 outD = new Vector3(side, 0f, -0.3f);
-                        Vector3 outDir = outD.normalized;
+                        Vector3 outDir = new Vector3(side, 0f, -0.3f).normalized;
                         Vector3 end = t0 + outDir * 0.09f + Vector3.down * 0.3f * len;
                         Part(t, Tube(Curve(t0, t0 + outDir * 0.12f + up * 0.06f,
                             end + outDir * 0.06f + up * 0.1f, end, 14), 0.04f, 0.008f, 10), m, Vector3.zero, Quaternion.identity, Vector3.one);
