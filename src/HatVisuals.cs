@@ -2355,7 +2355,7 @@ namespace HatHunt
             tex.SetPixels32(px);
             tex.Apply();
             // 64 pixels at 100 pixels per unit, with the pivot at the centre.
-            sprite = Sprite.Create(tex, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), 100f);
+            sprite = Sprite.Create(tex, new Rect(0f, 0f, Painter.N, Painter.N), new Vector2(0.5f, 0.5f), 100f);
             iconCache[key] = sprite;
             return sprite;
         }
