@@ -342,7 +342,7 @@ namespace HatHunt
             if (waiting || Economy.IsBusy || sel >= Entries || Entries == 0) return false;
             if (tab == Tab.Sell) return sel < Collection.Hats.Count;
             // trade-up uses your spares of that rarity (auto-picked — see Buy())
-            if (tab == Tab.Trade) return Economy.AutoPick((Rarity)(byte)sel).Count >= NeedTrade;
+            if (tab == Tab.Trade) return Economy.AutoPick((Rarity)sel).Count >= NeedTrade;
             if (Sold(sel)) return false;
             int cr = Economy.Credits();
             // A negative balance means the host's numbers haven't arrived. The hold is then
@@ -354,7 +354,7 @@ namespace HatHunt
         {
             string err;
             if (tab == Tab.Sell) err = Economy.RequestSell(Collection.Hats[sel]);
-            else if (tab == Tab.Trade) err = Economy.RequestTrade(Economy.AutoPick((Rarity)(byte)sel));
+            else if (tab == Tab.Trade) err = Economy.RequestTrade(Economy.AutoPick((Rarity)sel));
             else err = Economy.RequestBuy(sel >= Economy.Stock.Count ? -1 : sel);
             if (err != null)
             {
@@ -521,7 +521,7 @@ namespace HatHunt
             }
             else if (tab == Tab.Trade)
             {
-                int have = Economy.AutoPick((Rarity)(byte)sel).Count;
+                int have = Economy.AutoPick((Rarity)sel).Count;
                 if (have < NeedTrade) { buyText.text = "NEED " + NeedTrade + "  (YOU HAVE " + have + ")"; buyBox.color = new Color(0.12f, 0.12f, 0.12f); }
                 else { buyText.text = holdT <= 0f ? "HOLD  [SPACE]  TO TRADE UP" : "KEEP HOLDING..."; buyBox.color = new Color(0.14f, 0.09f, 0.2f); }
             }
@@ -599,13 +599,13 @@ namespace HatHunt
                     if (anim != null) fx.Append("<color=#7FE7FF>Animated: ").Append(anim).Append("</color>\n");
                     effectsText.text = fx.ToString();
                     flavorText.text = "\"" + Flavor(it, hat) + "\"";
-                    SetStripe(HatGen.RarityColors[(int)(byte)hat.Key.Rarity]);
+                    SetStripe(HatGen.RarityColors[(int)hat.Key.Rarity]);
                 }
                 pr = !it.Sold
                     ? (it.Discounted ? "<color=#8A8A8A><s>$" + it.ListPrice + "</s></color>  " : "")
                       + "<color=#FFD54A>$" + it.Price + "</color>"
                       + (it.Discounted
-                          ? "  <size=55%><color=#FF5A4A>-" + Mathf.RoundToInt(100f - 100f * it.Price / Mathf.Max(1f, (float)it.ListPrice)) + "%</color></size>"
+                          ? "  <size=55%><color=#FF5A4A>-" + Mathf.RoundToInt(100f - 100f * it.Price / Mathf.Max(1f, it.ListPrice)) + "%</color></size>"
                           : "")
                     : "<color=#777777>SOLD</color>";
             }
@@ -641,7 +641,7 @@ namespace HatHunt
             string anim = hat.Design.AnimDescription();
             if (anim != null) fx.Append("<color=#7FE7FF>Animated: ").Append(anim).Append("</color>\n");
             effectsText.text = fx.ToString();
-            SetStripe(HatGen.RarityColors[(int)(byte)hat.Key.Rarity]);
+            SetStripe(HatGen.RarityColors[(int)hat.Key.Rarity]);
         }
 
         /// <summary>The sell page: the hat you're offering, the vendor's price for it, and your balance after.</summary>
@@ -676,9 +676,9 @@ namespace HatHunt
         /// <summary>The trade page: what the trade needs, what goes in, and what you'll get.</summary>
         private void FillTrade()
         {
-            Rarity from = (Rarity)(byte)sel;
+            Rarity from = (Rarity)sel;
             // With four Trade entries, `to` runs from rarity 1 to rarity 4.
-            Rarity to = (Rarity)(byte)(sel + 1);
+            Rarity to = (Rarity)(sel + 1);
             List<HatKey> pool = Economy.AutoPick(from);
             string fc = HatGen.RarityHex(from), tc = HatGen.RarityHex(to);
             nameText.text = "Trade " + NeedTrade + " <color=" + fc + ">" + from + "</color> for 1 <color=" + tc + ">" + to + "</color>";
@@ -701,7 +701,7 @@ namespace HatHunt
                 ? "<color=#777777>" + pool.Count + " / " + NeedTrade + "</color>"
                 : "<color=" + tc + ">FREE</color>";
             haveText.text = "<color=#AAAAAA>The new hat goes on your hat rack.</color>";
-            SetStripe(HatGen.RarityColors[(int)(byte)to]);
+            SetStripe(HatGen.RarityColors[(int)to]);
         }
 
         private void SetStripe(Color c) { rarityStripe.color = c; previewFrame.color = Color.Lerp(new Color(0.18f, 0.15f, 0.12f), c, 0.35f); }
@@ -748,7 +748,7 @@ namespace HatHunt
                 new[]{ "Legendary. One of a kind. Like every other hat. But more.", "I'd keep this one myself, but I need the credits.", "The last owner said it changed his life. Then he stopped saying things." },
             };
             // One row per rarity, five in all, indexed by the rarity's byte value.
-            string[] row = lines[(int)(byte)hat.Key.Rarity];
+            string[] row = lines[(int)hat.Key.Rarity];
             // Picked by seed, so the same hat always gets the same line.
             return row[Mathf.Abs(hat.Key.Seed) % row.Length];
         }
@@ -837,13 +837,13 @@ namespace HatHunt
                 {
                     HatKey k = Collection.Hats[entry];
                     s.Icon.sprite = IconFor(k);
-                    s.Back.color = Color.Lerp(baseBack, HatGen.RarityColors[(int)(byte)k.Rarity], 0.18f);
+                    s.Back.color = Color.Lerp(baseBack, HatGen.RarityColors[(int)k.Rarity], 0.18f);
                     s.Price.text = "<color=#9CFFB0>$" + Economy.SellPrice(k) + "</color>";
                     s.Tag.text = entry == Collection.EquippedIndex ? "<color=#9CFFB0>ON</color>" : "";
                 }
                 else if (tab == Tab.Trade)
                 {
-                    Rarity r = (Rarity)(byte)entry;
+                    Rarity r = (Rarity)entry;
                     int have = Economy.AutoPick(r).Count;
                     s.Icon.enabled = false;
                     // For Trade tiles the entry number is the rarity index itself.
@@ -851,7 +851,7 @@ namespace HatHunt
                     s.Label = Txt("t", s.Rt, font, 15f, Color.white, TextAlignmentOptions.Center);
                     Fill(s.Label.rectTransform, 4f);
                     s.Label.text = "<color=" + HatGen.RarityHex(r) + ">" + NeedTrade + "</color>\n<size=80%>to</size>\n<color="
-                                 + HatGen.RarityHex((Rarity)(byte)((byte)r + 1)) + ">1</color>";
+                                 + HatGen.RarityHex((Rarity)((byte)r + 1)) + ">1</color>";
                     s.Price.text = have < NeedTrade ? "<color=#888888>" + have + "/" + NeedTrade + "</color>" : "<color=#9CFFB0>ready</color>";
                     s.Tag.text = "";
                 }
@@ -870,7 +870,7 @@ namespace HatHunt
                     else
                     {
                         s.Icon.sprite = IconFor(it.Display);
-                        s.Back.color = Color.Lerp(baseBack, HatGen.RarityColors[(int)(byte)it.Display.Rarity], 0.18f);
+                        s.Back.color = Color.Lerp(baseBack, HatGen.RarityColors[(int)it.Display.Rarity], 0.18f);
                     }
                     s.Price.text = it.Sold ? "<color=#777777>SOLD</color>" : "<color=#FFD54A>$" + it.Price + "</color>";
                     s.Tag.text = it.Sold ? "" : it.Discounted ? "SALE" : it.PreOwned ? "<color=#BBBBBB>USED</color>" : "";
@@ -939,7 +939,7 @@ namespace HatHunt
                 id = "trade" + sel;
                 // The pool's serials are part of the trade id, so spending or gaining a hat of
                 // that rarity rebuilds the ring.
-                foreach (HatKey k in Economy.AutoPick((Rarity)(byte)sel)) id += "|" + k.Serial;
+                foreach (HatKey k in Economy.AutoPick((Rarity)sel)) id += "|" + k.Serial;
             }
             else
                 id = sel < Economy.Stock.Count ? (Economy.Stock[sel].Mystery ? "mystery" + sel : Economy.Stock[sel].Display.Serialize()) : "key";
@@ -965,7 +965,7 @@ namespace HatHunt
                 }
                 else if (tab == Tab.Trade)
                 {
-                    g = BuildTradeModel((Rarity)(byte)sel);
+                    g = BuildTradeModel((Rarity)sel);
                     size = 0.62f;
                 }
                 else if (sel < Economy.Stock.Count)
@@ -1052,8 +1052,8 @@ namespace HatHunt
             }
             Transform pivot = HatVisuals.PropPivot(root.transform, "q", new Vector3(0f, 0.36f, 0f), Quaternion.identity);
             // Clamped to rarity 4, the top row of RarityColors.
-            Rarity nr = (Rarity)(byte)Mathf.Min(4, (int)(byte)r + 1);
-            HatInteraction.WorldText(pivot, "<b>?</b>", Vector3.zero, Quaternion.identity, new Vector2(0.3f, 0.3f), 30f, HatGen.RarityColors[(int)(byte)nr]);
+            Rarity nr = (Rarity)Mathf.Min(4, (int)r + 1);
+            HatInteraction.WorldText(pivot, "<b>?</b>", Vector3.zero, Quaternion.identity, new Vector2(0.3f, 0.3f), 30f, HatGen.RarityColors[(int)nr]);
             pivot.gameObject.AddComponent<HatBob>().Amount = 0.03f;
             pivot.gameObject.AddComponent<FaceCamera>().Target = cam != null ? cam.transform : null;
             return root;
