@@ -242,11 +242,11 @@ namespace HatHunt
                 // [A]/[D] step once on press, then repeat at a steady pace while held
                 bool left  = kb.aKey.isPressed || kb.leftArrowKey.isPressed;
                 bool right = kb.dKey.isPressed || kb.rightArrowKey.isPressed;
-                bool down  = kb.aKey.wasPressedThisFrame || kb.leftArrowKey.wasPressedThisFrame;
-                bool up    = kb.dKey.wasPressedThisFrame || kb.rightArrowKey.wasPressedThisFrame;
+                bool leftPressed  = kb.aKey.wasPressedThisFrame || kb.leftArrowKey.wasPressedThisFrame;
+                bool rightPressed = kb.dKey.wasPressedThisFrame || kb.rightArrowKey.wasPressedThisFrame;
                 // The first press steps at once and holds off the repeat for 0.35 s. After that a
                 // held key steps every 0.12 s, so one second of holding moves about 6 entries.
-                if (down || up) { Move(down ? -1 : 1, n); repeatAt = Time.unscaledTime + 0.35f; }
+                if (leftPressed || rightPressed) { Move(leftPressed ? -1 : 1, n); repeatAt = Time.unscaledTime + 0.35f; }
                 else if ((left || right) && Time.unscaledTime > repeatAt)
                 {
                     Move(left ? -1 : 1, n);
@@ -311,10 +311,10 @@ namespace HatHunt
             PlaySfx(ShopSfx.Tick, 0.8f);
             // A tab line is voiced only if the last voice was more than 0.9 s ago, so fast tab
             // flipping shows text without stacking voices.
-            bool v = Time.unscaledTime - lastVoiceAt > 0.9f;
-            if (tab == Tab.Sell) { if (Collection.Hats.Count == 0) Say("You've got nothing I want. Come back with hats."); else SayCat("sell", v); }
-            else if (tab == Tab.Trade) SayCat("trade", v);
-            else SayCat("open", v);
+            bool voice = Time.unscaledTime - lastVoiceAt > 0.9f;
+            if (tab == Tab.Sell) { if (Collection.Hats.Count == 0) Say("You've got nothing I want. Come back with hats."); else SayCat("sell", voice); }
+            else if (tab == Tab.Trade) SayCat("trade", voice);
+            else SayCat("open", voice);
         }
 
         private void Move(int dir, int n)
