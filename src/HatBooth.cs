@@ -82,10 +82,10 @@ namespace HatHunt {
             if (Vendor == VendorId.Velvet || Vendor == VendorId.Luck) f = 0.9f + 0.1f * f;
             if (bulbLight != null) {
                 bulbLight.intensity = f;
-                var hdB = bulbLight.GetComponent<HDAdditionalLightData>();
+                var hdLight = bulbLight.GetComponent<HDAdditionalLightData>();
                 // The HDRP light takes its brightness in lumens, so the flicker factor scales the
                 // vendor's lumens.
-                if (hdB != null) hdB.SetIntensity(lumens * f, UnityEngine.Rendering.HighDefinition.LightUnit.Lumen);
+                if (hdLight != null) hdLight.SetIntensity(lumens * f, UnityEngine.Rendering.HighDefinition.LightUnit.Lumen);
             }
             if (bulbMat != null && bulbMat.HasProperty("_EmissiveColor"))
                 bulbMat.SetColor("_EmissiveColor", new Color(1f, 0.7f, 0.35f) * (6f * f));
@@ -214,9 +214,9 @@ namespace HatHunt {
                             go.transform.localPosition = new Vector3(0f, headY, 0f);
                             var cloth = M("shop_tarp", SurfaceKind.Canvas, new Color(0.25f, 0.2f, 0.32f), 0.7f);
                             HatVisuals.PropPart(go.transform, HatVisuals.SphereMesh, cloth, new Vector3(0f, FormR * 0.2f, 0f), Quaternion.identity, new Vector3(FormR * 2.5f, FormR * 2.4f, FormR * 2.5f));
-                            var q = HatInteraction.WorldText(go.transform, "<b>?</b>", new Vector3(0f, FormR * 2.1f, 0f), Quaternion.Euler(0f, 180f, 0f), new Vector2(0.12f, 0.12f), 11f, new Color(0.8f, 0.6f, 1f));
+                            var label = HatInteraction.WorldText(go.transform, "<b>?</b>", new Vector3(0f, FormR * 2.1f, 0f), Quaternion.Euler(0f, 180f, 0f), new Vector2(0.12f, 0.12f), 11f, new Color(0.8f, 0.6f, 1f));
                             // The bob is attached to the label's parent so the whole label moves.
-                            q.transform.parent.gameObject.AddComponent<HatBob>().Amount = 0.012f;
+                            label.transform.parent.gameObject.AddComponent<HatBob>().Amount = 0.012f;
                         } else {
                             var hat = HatGen.Generate(item.Display);
                             var go = HatVisuals.Build(hat);
@@ -341,11 +341,11 @@ namespace HatHunt {
             SetupSong();
 
             // ---- the hat-key till on the counter ----
-            var lock_ = HatVisuals.PropPivot(counterTop, "lockbox", new Vector3(0.98f, 0.06f, 0.08f), Quaternion.Euler(0f, -12f, 0f));
-            HatVisuals.PropPart(lock_, cube, pipe, Vector3.zero, Quaternion.identity, new Vector3(0.2f, 0.12f, 0.14f));
-            HatVisuals.PropPart(lock_, cube, M("booth_brass", SurfaceKind.Metal, new Color(0.8f, 0.62f, 0.3f), 0.5f, 64), new Vector3(0f, 0f, 0.071f), Quaternion.identity, new Vector3(0.03f, 0.04f, 0.004f));
-            keyLabel = HatInteraction.WorldText(lock_, "KEY $" + Economy.KeyPrice, new Vector3(0f, 0.1f, 0.075f), Quaternion.Euler(0f, 180f, 0f), new Vector2(0.24f, 0.06f), 5f, new Color(1f, 0.85f, 0.4f));
-            HatInteraction.AddTrigger(lock_, Vector3.zero, new Vector3(0.3f, 0.24f, 0.26f),
+            var lockbox = HatVisuals.PropPivot(counterTop, "lockbox", new Vector3(0.98f, 0.06f, 0.08f), Quaternion.Euler(0f, -12f, 0f));
+            HatVisuals.PropPart(lockbox, cube, pipe, Vector3.zero, Quaternion.identity, new Vector3(0.2f, 0.12f, 0.14f));
+            HatVisuals.PropPart(lockbox, cube, M("booth_brass", SurfaceKind.Metal, new Color(0.8f, 0.62f, 0.3f), 0.5f, 64), new Vector3(0f, 0f, 0.071f), Quaternion.identity, new Vector3(0.03f, 0.04f, 0.004f));
+            keyLabel = HatInteraction.WorldText(lockbox, "KEY $" + Economy.KeyPrice, new Vector3(0f, 0.1f, 0.075f), Quaternion.Euler(0f, 180f, 0f), new Vector2(0.24f, 0.06f), 5f, new Color(1f, 0.85f, 0.4f));
+            HatInteraction.AddTrigger(lockbox, Vector3.zero, new Vector3(0.3f, 0.24f, 0.26f),
                 () => "Hat Key  <color=#FFD54A>$" + Economy.KeyPrice + "</color>\n<size=85%>opens one loot crate</size>\n" + CreditsLine() + "\n<color=#FFD54A>[E]</color> take a look",
                 () => ShopWindow.Open(-1), false, 1.1f);
 
@@ -377,9 +377,9 @@ namespace HatHunt {
 
             var cloth = M("booth_card", SurfaceKind.Canvas, new Color(0.62f, 0.5f, 0.33f), 0.9f, 64);
             if (Vendor == VendorId.Jinx) {
-                var mint = HatVisuals.GlowMaterial(new Color(1f, 0.3f, 0.85f), 5f);
-                HatVisuals.PropPart(t, cube, mint, new Vector3(0f, 2.28f, 0.84f), noRot, new Vector3(2.5f, 0.022f, 0.022f));
-                var drawn = new[] {
+                var pink = HatVisuals.GlowMaterial(new Color(1f, 0.3f, 0.85f), 5f);
+                HatVisuals.PropPart(t, cube, pink, new Vector3(0f, 2.28f, 0.84f), noRot, new Vector3(2.5f, 0.022f, 0.022f));
+                var stickerColors = new[] {
                     new Color(1f, 0.3f, 0.8f), new Color(0.2f, 0.9f, 1f),
                     new Color(1f, 0.9f, 0.2f), new Color(0.5f, 1f, 0.3f),
                 };
@@ -387,7 +387,7 @@ namespace HatHunt {
                 // client.
                 var rnd = new System.Random(5);
                 for (int i = 0; i < 9; i++) {
-                    var s = HatVisuals.PropMaterial("booth_sticker" + (i % drawn.Length), SurfaceKind.Plastic, drawn[i % drawn.Length], 0.3f, 64);
+                    var s = HatVisuals.PropMaterial("booth_sticker" + (i % stickerColors.Length), SurfaceKind.Plastic, stickerColors[i % stickerColors.Length], 0.3f, 64);
                     HatVisuals.PropPart(t, cube, s,
                         new Vector3(-1.0f + (float)rnd.NextDouble() * 2.0f, 0.2f + (float)rnd.NextDouble() * 0.65f, 0.663f),
                         Quaternion.Euler(0f, 0f, (float)rnd.NextDouble() * 60f - 30f), new Vector3(0.12f, 0.09f, 0.008f));
@@ -435,15 +435,15 @@ namespace HatHunt {
             } else if (Vendor == VendorId.Luck) {
                 var glow = HatVisuals.GlowMaterial(new Color(1f, 0.85f, 0.45f), 4f);
                 // A fixed seed keeps the star layout the same on every build.
-                var star = new System.Random(11);
+                var starRnd = new System.Random(11);
                 for (int s = 0; s < 14; s++)
-                    HatVisuals.PropPart(t, sphere, glow, new Vector3(-1.2f + (float)star.NextDouble() * 2.4f, 2.5f + (float)star.NextDouble() * 0.06f, -0.5f + (float)star.NextDouble() * 1.2f),
+                    HatVisuals.PropPart(t, sphere, glow, new Vector3(-1.2f + (float)starRnd.NextDouble() * 2.4f, 2.5f + (float)starRnd.NextDouble() * 0.06f, -0.5f + (float)starRnd.NextDouble() * 1.2f),
                         noRot, Vector3.one * 0.025f);
                 // hanging lantern
-                var coptic = HatVisuals.GlowMaterial(new Color(1f, 0.62f, 0.25f), 3f);
+                var lanternGlow = HatVisuals.GlowMaterial(new Color(1f, 0.62f, 0.25f), 3f);
                 var gold = M("booth_gold", SurfaceKind.Metal, new Color(0.95f, 0.72f, 0.3f), 0.2f, 64);
                 HatVisuals.PropStick(t, dark, new Vector3(-0.9f, 2.6f, 0.45f), new Vector3(-0.9f, 2.25f, 0.45f), 0.004f);
-                HatVisuals.PropPart(t, HatVisuals.Frustum(0.06f, 0.06f, 0.15f, 16), coptic, new Vector3(-0.9f, 2.095f, 0.45f), noRot, Vector3.one);
+                HatVisuals.PropPart(t, HatVisuals.Frustum(0.06f, 0.06f, 0.15f, 16), lanternGlow, new Vector3(-0.9f, 2.095f, 0.45f), noRot, Vector3.one);
                 HatVisuals.PropPart(t, HatVisuals.Frustum(0.035f, 0.065f, 0.02f, 16), gold, new Vector3(-0.9f, 2.245f, 0.45f), Quaternion.Euler(180f, 0f, 0f), Vector3.one);
                 HatVisuals.PropPart(t, HatVisuals.Frustum(0.065f, 0.035f, 0.02f, 16), gold, new Vector3(-0.9f, 2.095f, 0.45f), Quaternion.Euler(180f, 0f, 0f), Vector3.one);
                 var chipMats = new[] {
@@ -461,8 +461,8 @@ namespace HatHunt {
                         HatVisuals.PropPart(t, HatVisuals.Frustum(0.032f, 0.032f, 0.009f, 18), chipMats[(p + c) % chipMats.Length],
                             pile[p] + new Vector3(0.002f * ((c * 7) % 3 - 1), c * 0.0095f, 0f), noRot, Vector3.one);
                 }
-                var gilt = M("booth_luck_silk", SurfaceKind.Silk, new Color(0.3f, 0.06f, 0.42f), 0.15f, 128);
-                HatVisuals.PropPart(t, cube, gilt, new Vector3(0f, 0.57f, 0.655f), noRot, new Vector3(2.25f, 0.85f, 0.01f));   // drapery hung on the counter face
+                var drape = M("booth_luck_silk", SurfaceKind.Silk, new Color(0.3f, 0.06f, 0.42f), 0.15f, 128);
+                HatVisuals.PropPart(t, cube, drape, new Vector3(0f, 0.57f, 0.655f), noRot, new Vector3(2.25f, 0.85f, 0.01f));   // drapery hung on the counter face
                 HatInteraction.WorldText(t, "<i>rare hats\nlucky finds\nhigh rollers only</i>", new Vector3(0.7f, 0.6f, 0.665f), Quaternion.Euler(0f, 180f, 0f),
                     new Vector2(0.6f, 0.34f), 7f, new Color(1f, 0.82f, 0.4f));
             } else if (Vendor == VendorId.Coat) {
@@ -537,8 +537,8 @@ namespace HatHunt {
             int mask = ~(1 << 2 | (playerLayer < 0 ? 0 : 1 << playerLayer));
 
             var cands = new List<Bounds>();
-            foreach (var d in sc.GetRootGameObjects())
-                foreach (var tr in d.GetComponentsInChildren<Transform>(true)) {
+            foreach (var rootGo in sc.GetRootGameObjects())
+                foreach (var tr in rootGo.GetComponentsInChildren<Transform>(true)) {
                     string low = tr.name.ToLowerInvariant();
                     if (!low.Contains("container") && !low.Contains("cargo") && !low.Contains("shipping")) continue;
                     var rs = tr.GetComponentsInChildren<Renderer>();
@@ -610,11 +610,11 @@ namespace HatHunt {
 
         public static void Tick() {
             Vector3 pos = Vector3.zero; Quaternion rot = Quaternion.identity;
-            bool want = AtCompanyScene(out Scene sc);
+            bool atCompany = AtCompanyScene(out Scene sc);
             // A moon is checked only when not at the Company. Encounters fills in the scene,
             // position and rotation.
-            bool moon = !want && Encounters.VendorHere(out sc, out pos, out rot);
-            if (!want && !moon) {
+            bool moon = !atCompany && Encounters.VendorHere(out sc, out pos, out rot);
+            if (!atCompany && !moon) {
                 if (Instance != null) Destroy(Instance.gameObject);   // left Company or the moon
                 Instance = null; sceneSeenAt = -1f;
                 return;
@@ -652,7 +652,7 @@ namespace HatHunt {
 
                 // Only the Company needs a search, because Encounters supplies pos and rot on a
                 // moon. A failed search simply retries on the next Tick.
-                if (want && !FindSpot(sc, out pos, out rot)) return;
+                if (atCompany && !FindSpot(sc, out pos, out rot)) return;
             }
 
             var go = new GameObject("HatHunt_ShadyBooth");
@@ -783,8 +783,8 @@ namespace HatHunt {
             // While the shop is open, the music-volume setting applies; otherwise the booth song
             // volume does. Speech ducks it to 45% or 60% respectively; for example, 0.7 × 0.6 =
             // 0.42.
-            float pct = Mathf.Clamp01(Plugin.CfgMusicVolume.Value);
-            float target = shopOpen ? pct * (!speaking ? 1f : 0.45f)
+            float musicVolume = Mathf.Clamp01(Plugin.CfgMusicVolume.Value);
+            float target = shopOpen ? musicVolume * (!speaking ? 1f : 0.45f)
                                     : SongVolume * (!speaking ? 1f : 0.6f);
             // Unscaled time keeps the fades moving even when the time scale is changed.
             float dt = Time.unscaledDeltaTime;
