@@ -432,7 +432,7 @@ public class HatDesign
                 d.Secondary = RandColor(rng, 0.2f, 0.3f);
                 break;
         }
-        d.Accent = (byte)rarity >= (byte)Rarity.Epic && Chance(rng, 0.5)
+        d.Accent = rarity >= Rarity.Epic && Chance(rng, 0.5)
             ? Color.HSVToRGB(R(rng, 0.1f, 0.15f), R(rng, 0.6f, 0.9f), 1f) // gold trim
             : RandColor(rng, 0.5f, 0.7f);
         d.PatternColor = Chance(rng, 0.5) ? d.Secondary : RandColor(rng, 0.3f, 0.5f);
@@ -969,7 +969,7 @@ public class HatDesign
         }
         d.Secondary = Color.HSVToRGB((float)rng.NextDouble(), R(rng, 0.4f, 0.9f), R(rng, 0.6f, 1f));
         d.Accent = Color.HSVToRGB((float)rng.NextDouble(), R(rng, 0.5f, 0.9f), R(rng, 0.8f, 1f));
-        d.TwoTone = (byte)rarity >= (byte)Rarity.Rare && Chance(rng, 0.45);
+        d.TwoTone = rarity >= Rarity.Rare && Chance(rng, 0.45);
         d.PatternColor = d.Secondary;
         // TwoTone swaps in Gradient, which blends Primary into Secondary along v.
         d.Pattern = d.TwoTone ? Pattern.Gradient : Pattern.Solid;

@@ -185,7 +185,7 @@ namespace HatHunt
             if (canvasGo != null) canvasGo.SetActive(false);
             if (studio != null) { studio.Active = false; studio.Clear(); }
             // Destroys the turning pivot together with the hat when there is one.
-            if (loneHat != null) Destroy(loneHat.transform.parent != null ? (UnityEngine.Object)loneHat.transform.parent.gameObject : loneHat);
+            if (loneHat != null) Destroy(loneHat.transform.parent != null ? loneHat.transform.parent.gameObject : loneHat);
             loneHat = null;
         }
 
