@@ -313,9 +313,7 @@ public class HatDesign
     // Cross-section radius profile (t: 0..1).
     public float ProfileR(float t)
     {
-        float bR = BaseR;
-        float tR = BaseR * TopRatio;
-        float baseR = bR, topR = tR;
+        float baseR = BaseR, topR = BaseR * TopRatio;
         float r;
         switch (Crown)
         {
