@@ -340,8 +340,8 @@ public class HatDesign
                 break;
             case CrownStyle.Tiered:
                 // Stacked rings: step the radius down at tier boundaries.
-                float q = Mathf.Floor(Mathf.Min(t, 0.999f) * Tiers) / Tiers;
-                r = baseR * (1f - q * (1f - TopRatio));
+                float tierStart = Mathf.Floor(Mathf.Min(t, 0.999f) * Tiers) / Tiers;
+                r = baseR * (1f - tierStart * (1f - TopRatio));
                 break;
             case CrownStyle.Pinched:
                 r = Mathf.Lerp(baseR, topR, t) * (1f - 0.28f * Mathf.Sin(t * Mathf.PI));
@@ -382,10 +382,10 @@ public class HatDesign
     /// <summary>Surface point (before scale/wear/push, which are applied by the mesh).</summary>
     public Vector3 Surface(float t, float theta, float push = 1f)
     {
-        float R = ProfileR(t) * AngularMul(theta) * push;
+        float radius = ProfileR(t) * AngularMul(theta) * push;
         // theta 0 points along +Z, matching BendOffset, where BendDir 0 leans toward +Z and π/2
         // toward +X. Push scales only the radius, not height or lean.
-        return new Vector3(Mathf.Sin(theta) * R * SquashX, Sink + t * Height, Mathf.Cos(theta) * R * SquashZ)
+        return new Vector3(Mathf.Sin(theta) * radius * SquashX, Sink + t * Height, Mathf.Cos(theta) * radius * SquashZ)
                + BendOffset(t);
     }
 
