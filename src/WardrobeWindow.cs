@@ -332,22 +332,22 @@ namespace HatHunt
                 }
 
                 // fit — raise, lower and resize the worn hat
-                bool wUp = kb.wKey.isPressed || kb.upArrowKey.isPressed;
-                bool wDown = kb.sKey.isPressed || kb.downArrowKey.isPressed;
+                bool upHeld = kb.wKey.isPressed || kb.upArrowKey.isPressed;
+                bool downHeld = kb.sKey.isPressed || kb.downArrowKey.isPressed;
                 bool zDown = kb.zKey.isPressed, cDown = kb.cKey.isPressed;
-                bool wDn = kb.wKey.wasPressedThisFrame || kb.sKey.wasPressedThisFrame || kb.upArrowKey.wasPressedThisFrame || kb.downArrowKey.wasPressedThisFrame
+                bool fitPressed = kb.wKey.wasPressedThisFrame || kb.sKey.wasPressedThisFrame || kb.upArrowKey.wasPressedThisFrame || kb.downArrowKey.wasPressedThisFrame
                            || kb.zKey.wasPressedThisFrame || kb.cKey.wasPressedThisFrame;
-                if (wUp || wDown || zDown || cDown)
+                if (upHeld || downHeld || zDown || cDown)
                 {
                     // All four fit keys share one repeat timer. Opposite keys held together cancel
                     // out, except at the ends of the clamp range.
-                    if (wDn || Time.unscaledTime > fitRepeatAt)
+                    if (fitPressed || Time.unscaledTime > fitRepeatAt)
                     {
-                        fitRepeatAt = Time.unscaledTime + (wDn ? 0.35f : 0.1f);
+                        fitRepeatAt = Time.unscaledTime + (fitPressed ? 0.35f : 0.1f);
                         // Height moves 0.005 per step within ±0.30, which the readout shows as 0.5
                         // cm per step within ±30 cm.
-                        if (wUp) Plugin.CfgHeight.Value = Mathf.Clamp(Plugin.CfgHeight.Value + 0.005f, -0.30f, 0.30f);
-                        if (wDown) Plugin.CfgHeight.Value = Mathf.Clamp(Plugin.CfgHeight.Value - 0.005f, -0.30f, 0.30f);
+                        if (upHeld) Plugin.CfgHeight.Value = Mathf.Clamp(Plugin.CfgHeight.Value + 0.005f, -0.30f, 0.30f);
+                        if (downHeld) Plugin.CfgHeight.Value = Mathf.Clamp(Plugin.CfgHeight.Value - 0.005f, -0.30f, 0.30f);
                         // Size moves 0.02 per step within 0.4 to 2.5, shown as 40% to 250%.
                         if (cDown) Plugin.CfgScale.Value = Mathf.Clamp(Plugin.CfgScale.Value + 0.02f, 0.4f, 2.5f);
                         if (zDown) Plugin.CfgScale.Value = Mathf.Clamp(Plugin.CfgScale.Value - 0.02f, 0.4f, 2.5f);
@@ -469,18 +469,18 @@ namespace HatHunt
             // Slot 0 is always the no-hat entry, so entries is never empty and sel 0 is always
             // valid.
             entries.Add(-1); // no hat
-            List<int> humanity = new List<int>();
+            List<int> matches = new List<int>();
             for (int i = 0; i < Collection.Hats.Count; i++)
-                if (PassesFilter(filter, HatGen.Generate(Collection.Hats[i]))) humanity.Add(i);
+                if (PassesFilter(filter, HatGen.Generate(Collection.Hats[i]))) matches.Add(i);
             // Sorts indices into Collection.Hats from the highest rarity down, and within the same
             // rarity from the highest serial down.
-            humanity.Sort((a, b) =>
+            matches.Sort((a, b) =>
             {
                 int c = Collection.Hats[b].Rarity.CompareTo(Collection.Hats[a].Rarity);
                 if (c == 0) c = Collection.Hats[b].Serial.CompareTo(Collection.Hats[a].Serial);
                 return c;
             });
-            entries.AddRange(humanity);
+            entries.AddRange(matches);
 
             // Finds the selection again by its key rather than its index, because sorting or
             // filtering moves indices. If the hat has left the list, the old position is kept,
@@ -511,15 +511,15 @@ namespace HatHunt
             if (id == shownId) return;
             shownId = id;
 
-            Hat hh = ci >= 0 && ci < Collection.Hats.Count ? HatGen.Generate(Collection.Hats[ci]) : null;
-            if (studioOk) { studio.SetHat(hh); return; }
+            Hat hat = ci >= 0 && ci < Collection.Hats.Count ? HatGen.Generate(Collection.Hats[ci]) : null;
+            if (studioOk) { studio.SetHat(hat); return; }
 
             // fallback: a single built hat on a slowly turning pivot
             if (loneHat != null) Destroy(loneHat.transform.parent.gameObject);
             loneHat = null;
-            if (hh == null) return;
+            if (hat == null) return;
             Transform pivot = HatVisuals.PropPivot(studio.Stage.Turntable, "lone", new Vector3(0, 0.2f, 0), Quaternion.identity);
-            loneHat = HatVisuals.Build(hh);
+            loneHat = HatVisuals.Build(hat);
             loneHat.transform.SetParent(pivot, false);
             Bounds b;
             if (PreviewStage.LocalBounds(loneHat.transform, pivot, out b))
@@ -630,21 +630,21 @@ namespace HatHunt
             else
             {
                 HatKey h = Collection.Hats[ci];
-                Hat hh = HatGen.Generate(h);
+                Hat hat = HatGen.Generate(h);
                 string rc = HatGen.RarityHex(h.Rarity);
                 bool isWorn = ci == Collection.EquippedIndex;
 
-                nameText.text = "<color=" + rc + ">" + hh.Name + "</color>";
+                nameText.text = "<color=" + rc + ">" + hat.Name + "</color>";
                 // Serials are zero-padded to four digits, so 42 shows as "0042".
                 rarityText.text = "<color=" + rc + ">" + h.Rarity.ToString().ToUpper() + "</color>  <color=#777777>#" + h.Serial.ToString("0000")
                     + "</color>" + (isWorn ? "   <color=#9CFFB0>WEARING</color>" : "");
-                HatDesign d = hh.Design;
+                HatDesign d = hat.Design;
                 typeText.text = d.Wig != WigStyle.None ? "Wig"
                     : d.Anime != AnimeBase.None ? "Anime hat" : "Hat";
                 typeText.text += "  <color=#777777>|</color>  " + HatDesign.SurfaceName(d.CrownSurface);
 
                 StringBuilder ef = new StringBuilder();
-                foreach (HatEffect e in hh.Effects)
+                foreach (HatEffect e in hat.Effects)
                     ef.Append(e.IsDrawback ? "<color=#FF7B7B>" : "<color=#9CFFB0>").Append(e.Describe()).Append("</color>\n");
                 string anim = d.AnimDescription();
                 if (anim != null) ef.Append("<color=#7FE7FF>Animated: ").Append(anim).Append("</color>\n");
@@ -721,11 +721,11 @@ namespace HatHunt
 
                 Image frame = ShopWindow.Img("frame", rt, new Color(0.30f, 0.26f, 0.22f));
                 ShopWindow.Fill(frame.rectTransform, 0f);
-                Image backv = ShopWindow.Img("back", rt, new Color(0.06f, 0.055f, 0.05f));
-                ShopWindow.Fill(backv.rectTransform, 3f);
+                Image back = ShopWindow.Img("back", rt, new Color(0.06f, 0.055f, 0.05f));
+                ShopWindow.Fill(back.rectTransform, 3f);
 
-                TextMeshProUGUI say = ShopWindow.Txt("label", rt, font, 13f, Color.white, TextAlignmentOptions.Bottom);
-                ShopWindow.Fill(say.rectTransform, 4f);
+                TextMeshProUGUI label = ShopWindow.Txt("label", rt, font, 13f, Color.white, TextAlignmentOptions.Bottom);
+                ShopWindow.Fill(label.rectTransform, 4f);
                 TextMeshProUGUI tag = ShopWindow.Txt("tag", rt, font, 12f, new Color(0.6f, 1f, 0.7f), TextAlignmentOptions.TopRight);
                 ShopWindow.Fill(tag.rectTransform, 4f); tag.fontStyle = FontStyles.Bold;
 
@@ -744,13 +744,13 @@ namespace HatHunt
                     ShopWindow.Fill(art.rectTransform, 9f);
                     art.preserveAspect = true;
                     art.sprite = IconFor(h);
-                    backv.color = Color.Lerp(new Color(0.06f, 0.055f, 0.05f), HatGen.RarityColors[(int)h.Rarity], 0.18f);
-                    say.text = "<color=" + HatGen.RarityHex(h.Rarity) + ">" + h.Rarity.ToString().ToUpper() + "</color>";
+                    back.color = Color.Lerp(new Color(0.06f, 0.055f, 0.05f), HatGen.RarityColors[(int)h.Rarity], 0.18f);
+                    label.text = "<color=" + HatGen.RarityHex(h.Rarity) + ">" + h.Rarity.ToString().ToUpper() + "</color>";
                     tag.text = ci == Collection.EquippedIndex ? "ON" : "";
                 }
                 // The label and tag are moved to the end of the children so they draw over the
                 // icon.
-                say.transform.SetAsLastSibling();
+                label.transform.SetAsLastSibling();
                 tag.transform.SetAsLastSibling();
 
                 slotRts.Add(rt);
@@ -808,9 +808,9 @@ namespace HatHunt
             ShopWindow.TxtBox(panel.rectTransform, "q", 382f, 26f, 28f, 22f, font, 14f, new Color(1f, 0.83f, 0.35f), TextAlignmentOptions.Center).text = "[Q]";
             ShopWindow.TxtBox(panel.rectTransform, "e", 830f, 26f, 28f, 22f, font, 14f, new Color(1f, 0.83f, 0.35f), TextAlignmentOptions.Center).text = "[E]";
 
-            TextMeshProUGUI cl = ShopWindow.TxtBox(panel.rectTransform, "countLabel", 900f, 8f, 312f, 18f, font, 15f,
+            TextMeshProUGUI countLabel = ShopWindow.TxtBox(panel.rectTransform, "countLabel", 900f, 8f, 312f, 18f, font, 15f,
                 new Color(0.55f, 0.5f, 0.42f), TextAlignmentOptions.Right);
-            cl.text = "HATS OWNED"; cl.characterSpacing = 4f;
+            countLabel.text = "HATS OWNED"; countLabel.characterSpacing = 4f;
             countText = ShopWindow.TxtBox(panel.rectTransform, "count", 900f, 24f, 312f, 44f, font, 38f, new Color(1f, 0.83f, 0.35f), TextAlignmentOptions.Right);
             countText.fontStyle = FontStyles.Bold;
 
