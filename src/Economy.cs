@@ -91,11 +91,11 @@ namespace HatHunt
         public static bool Host_TryDropExtra(int playerIdx, GrabbableObject item)
         {
             var rng = HatManager.Instance.Rng;
-            double p = rng.NextDouble() * 100.0;
-            double k = Mathf.Max(0f, Plugin.CfgDropKey.Value);
-            double c = Mathf.Max(0f, Plugin.CfgDropCrate.Value);
-            if (p < k) { Host_Grant(playerIdx, 0, 0, 1, 0); return true; }
-            if (p < k + c)
+            double roll = rng.NextDouble() * 100.0;
+            double keyChance = Mathf.Max(0f, Plugin.CfgDropKey.Value);
+            double crateChance = Mathf.Max(0f, Plugin.CfgDropCrate.Value);
+            if (roll < keyChance) { Host_Grant(playerIdx, 0, 0, 1, 0); return true; }
+            if (roll < keyChance + crateChance)
             {
                 double r = rng.NextDouble() * 100.0;
                 CrateType t = r < 5 ? CrateType.Golden : r < 25 ? CrateType.Otaku : r < 45 ? CrateType.Wig : CrateType.Scavenger;
@@ -154,8 +154,8 @@ namespace HatHunt
             if (idx < 0) return;
             var rng = HatManager.Instance.Rng;
             var fortune = HatManager.Instance.FortuneOf(idx);
-            Rarity r2 = HatGen.RollRarity(rng, CrateWeights[(byte)t], fortune);
-            var key = Registry.CreateUnique(rng, r2, ThemeFilter(t));
+            Rarity rarity = HatGen.RollRarity(rng, CrateWeights[(byte)t], fortune);
+            var key = Registry.CreateUnique(rng, rarity, ThemeFilter(t));
             HatManager.Instance.Host_GiveHat(idx, key, FoundReason.Crate, CrateNames[(byte)t]);
         }
 
@@ -285,17 +285,17 @@ namespace HatHunt
             {
                 Event = BoothEvent.Deal;
                 int listed = Mathf.Max(5, Mathf.RoundToInt(Plugin.CfgPriceLegendary.Value * v.PriceMul));
-                var deal0 = new StoreItem { Price = Round5(listed * 0.55f), ListPrice = listed };
+                var dealItem = new StoreItem { Price = Round5(listed * 0.55f), ListPrice = listed };
                 if (rng.NextDouble() < v.DealReal)
-                    deal0.Key = Registry.CreateUnique(rng, Rarity.Legendary); // genuinely legendary
+                    dealItem.Key = Registry.CreateUnique(rng, Rarity.Legendary); // genuinely legendary
                 else
                 {
                     // The classic switcheroo: custom wrap says "Legendary", contents are mediocre.
-                    deal0.Scam = true;
-                    deal0.Key = Registry.CreateUnique(rng, rng.NextDouble() < 0.7 ? Rarity.Common : Rarity.Uncommon);
-                    deal0.Shown = new HatKey(rng.Next(int.MinValue, int.MaxValue), Rarity.Legendary, Registry.NextSerial + rng.Next(0, 3));
+                    dealItem.Scam = true;
+                    dealItem.Key = Registry.CreateUnique(rng, rng.NextDouble() < 0.7 ? Rarity.Common : Rarity.Uncommon);
+                    dealItem.Shown = new HatKey(rng.Next(int.MinValue, int.MaxValue), Rarity.Legendary, Registry.NextSerial + rng.Next(0, 3));
                 }
-                Stock.Add(deal0);
+                Stock.Add(dealItem);
                 return;
             }
             // Good-mood day: everything 20% off.
@@ -388,9 +388,9 @@ namespace HatHunt
 
             // Drops in front of the booth, or where the buyer asked if they are standing close to it.
             Vector3 drop = WorldLoot.BoothDropPoint(idx);
-            var pp = StartOfRound.Instance != null && idx < StartOfRound.Instance.allPlayerScripts.Length
+            var buyer = StartOfRound.Instance != null && idx < StartOfRound.Instance.allPlayerScripts.Length
                 ? StartOfRound.Instance.allPlayerScripts[idx] : null;
-            if (dropPos.HasValue && pp != null && (dropPos.Value - pp.transform.position).sqrMagnitude < 64f) drop = dropPos.Value;
+            if (dropPos.HasValue && buyer != null && (dropPos.Value - buyer.transform.position).sqrMagnitude < 64f) drop = dropPos.Value;
 
             if (slot < 0)
             {
@@ -470,8 +470,8 @@ namespace HatHunt
             int poCount = 0;
             for (int i = Stock.Count - 1; i >= 0; i--)
                 if (Stock[i].PreOwned && !Stock[i].Sold) { poCount++; if (poCount >= 6) Stock.RemoveAt(i); }
-            int price2 = VendorPrice(hk, rng); // resale at the vendor's rates
-            Stock.Add(new StoreItem { Key = hk, Price = price2, ListPrice = price2, PreOwned = true });
+            int resalePrice = VendorPrice(hk, rng); // resale at the vendor's rates
+            Stock.Add(new StoreItem { Key = hk, Price = resalePrice, ListPrice = resalePrice, PreOwned = true });
             HatNet.ToAll("HatHunt.Stock", StockPayload());
 
             var hat = HatGen.Generate(hk);
