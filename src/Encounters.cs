@@ -371,11 +371,11 @@ namespace HatHunt
             EntranceTeleport best = null; float bestD = float.MaxValue;
             // The first inside node is the reference point. The main entrance nearest to it is
             // chosen, and squared distance is enough for that comparison.
-            Vector3 rmPos = nodes[0] != null ? nodes[0].transform.position : Vector3.zero;
+            Vector3 firstNodePos = nodes[0] != null ? nodes[0].transform.position : Vector3.zero;
             foreach (var e in UnityEngine.Object.FindObjectsOfType<EntranceTeleport>())
             {
                 if (e == null || e.entranceId != 0) continue;   // 0 = main entrance
-                float d = (e.transform.position - rmPos).sqrMagnitude;   // the main entrance nearest the facility
+                float d = (e.transform.position - firstNodePos).sqrMagnitude;   // the main entrance nearest the facility
                 if (d < bestD) { bestD = d; best = e; }
             }
             if (best != null) entrance = best.transform.position;
@@ -406,14 +406,14 @@ namespace HatHunt
                 }
             }
             // plus a crate and a key
-            if (FloorAt(near, 0.7f, out Vector3 cs))
+            if (FloorAt(near, 0.7f, out Vector3 crateSpot))
             {
                 double r = Rng.NextDouble();
                 // Crate odds are Golden 25%, Otaku 25%, Wig 20%, Scavenger 30%.
                 CrateType t = r < 0.25 ? CrateType.Golden : r < 0.5 ? CrateType.Otaku : r < 0.7 ? CrateType.Wig : CrateType.Scavenger;
-                if (WorldLoot.Host_SpawnCrate(t, cs, true) != null) spawned++;
+                if (WorldLoot.Host_SpawnCrate(t, crateSpot, true) != null) spawned++;
             }
-            if (FloorAt(near, 0.7f, out Vector3 ks) && WorldLoot.Host_SpawnVanillaKey(ks, true) != null) spawned++;
+            if (FloorAt(near, 0.7f, out Vector3 keySpot) && WorldLoot.Host_SpawnVanillaKey(keySpot, true) != null) spawned++;
 
             // An empty stash gets neither a rumour nor a guard.
             if (spawned == 0) return;
