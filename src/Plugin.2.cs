@@ -211,7 +211,7 @@ namespace HatHunt
         public static bool LocalBounds(Transform model, Transform space, out Bounds b)
         {
             b = new Bounds();
-            bool first = false;
+            bool found = false;
             var toLocal = space.worldToLocalMatrix;
             foreach (var r in model.GetComponentsInChildren<Renderer>(true))
             {
@@ -221,10 +221,10 @@ namespace HatHunt
                 for (int i = 0; i < 8; i++)
                 {
                     Vector3 p = m.MultiplyPoint3x4(mb.center + Vector3.Scale(mb.extents, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1)));
-                    if (!first) { b = new Bounds(p, Vector3.zero); first = true; } else b.Encapsulate(p);
+                    if (!found) { b = new Bounds(p, Vector3.zero); found = true; } else b.Encapsulate(p);
                 }
             }
-            return first;
+            return found;
         }
 
         private void Build(string name, Vector3 pos, int w, int h, bool pedestal)
@@ -236,16 +236,16 @@ namespace HatHunt
             var rt = Root.transform;
             // everything sits in a dim room
             var wallMat = HatVisuals.PropMaterial("stage_room", SurfaceKind.Corrugated, new Color(0.22f, 0.19f, 0.17f), 0.7f, 128);
-            var wx = new GameObject("room");
-            wx.transform.SetParent(rt, false);
-            wx.transform.localPosition = new Vector3(0f, 0.85f, -0.2f);
-            wx.transform.localScale = new Vector3(4.2f, 3.0f, 4.2f);
-            wx.AddComponent<MeshFilter>().sharedMesh = InvertedCube();
-            var wwr = wx.AddComponent<MeshRenderer>();
-            wwr.sharedMaterial = wallMat;
+            var roomObj = new GameObject("room");
+            roomObj.transform.SetParent(rt, false);
+            roomObj.transform.localPosition = new Vector3(0f, 0.85f, -0.2f);
+            roomObj.transform.localScale = new Vector3(4.2f, 3.0f, 4.2f);
+            roomObj.AddComponent<MeshFilter>().sharedMesh = InvertedCube();
+            var roomRenderer = roomObj.AddComponent<MeshRenderer>();
+            roomRenderer.sharedMaterial = wallMat;
             // The walls are drawn from inside with flipped winding. Shadows are cast from both
             // faces so the walls still block the lights.
-            wwr.shadowCastingMode = ShadowCastingMode.TwoSided;
+            roomRenderer.shadowCastingMode = ShadowCastingMode.TwoSided;
             if (pedestal)
             {
                 var woodMat = HatVisuals.PropMaterial("shop_pedestal", SurfaceKind.Wood, new Color(0.36f, 0.23f, 0.14f), 0.5f, 128);
@@ -321,11 +321,11 @@ namespace HatHunt
                 vol.blendDistance = 0f;
                 vol.weight = 1f;
                 var profile = ScriptableObject.CreateInstance<VolumeProfile>();
-                var ex = profile.Add<Exposure>(true);
-                ex.mode.Override(ExposureMode.Fixed);
+                var exposure = profile.Add<Exposure>(true);
+                exposure.mode.Override(ExposureMode.Fixed);
                 // The exposure setting is read once, when the stage is built. Later changes to
                 // PreviewExposure do not reach a stage that already exists.
-                ex.fixedExposure.Override(Plugin.CfgPreviewEV.Value);
+                exposure.fixedExposure.Override(Plugin.CfgPreviewEV.Value);
                 profile.Add<Fog>(true).enabled.Override(false);
                 profile.Add<Bloom>(true).intensity.Override(0.12f);
                 profile.Add<Vignette>(true).intensity.Override(0f);
@@ -351,7 +351,7 @@ namespace HatHunt
                     grad.exposure.Override(Plugin.CfgPreviewEV.Value - 1.6f);
                     grad.multiplier.Override(1f);
                 }
-                catch (Exception ex2) { Plugin.Log.LogWarning("preview sky: " + ex2.Message); }
+                catch (Exception ex) { Plugin.Log.LogWarning("preview sky: " + ex.Message); }
                 // The profile is attached only after it is filled. If the sky block throws, the
                 // profile is still used without the sky.
                 vol.sharedProfile = profile;
@@ -405,8 +405,8 @@ namespace HatHunt
             RenderTexture rt = null;
             try
             {
-                var cam = HatManager.LocalPlayer;
-                var proto = cam != null && cam.gameplayCamera != null ? cam.gameplayCamera.targetTexture : null;
+                var player = HatManager.LocalPlayer;
+                var proto = player != null && player.gameplayCamera != null ? player.gameplayCamera.targetTexture : null;
                 // Copying the gameplay camera's descriptor keeps the game's colour format;
                 // sampling and depth are then forced to 1 and 24 bits.
                 if (proto != null)
@@ -434,13 +434,13 @@ namespace HatHunt
             // Per-camera frame settings only apply while customRenderingSettings is true. It is
             // set before the field lookup, so it stays on even when the lookup returns early.
             chd.customRenderingSettings = true;
-            var prop = typeof(HDAdditionalCameraData).GetField("m_RenderingPathCustomFrameSettings",
+            var settingsField = typeof(HDAdditionalCameraData).GetField("m_RenderingPathCustomFrameSettings",
                 BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            if (prop == null) return;
+            if (settingsField == null) return;
             // FrameSettings is a struct, so GetValue hands back a boxed copy. SetEnabled changes
-            // that box, and prop.SetValue at the end writes it back; without that write the
+            // that box, and settingsField.SetValue at the end writes it back; without that write the
             // changes are lost.
-            var frame = prop.GetValue(chd);
+            var frame = settingsField.GetValue(chd);
             var set = frame.GetType().GetMethod("SetEnabled", new Type[] { typeof(FrameSettingsField), typeof(bool) });
             var mask = chd.renderingPathCustomFrameSettingsOverrideMask;
             // The override mask and its bit array are both structs: bits is changed, stored into
@@ -460,7 +460,7 @@ namespace HatHunt
             }
             mask.mask = bits;
             chd.renderingPathCustomFrameSettingsOverrideMask = mask;
-            prop.SetValue(chd, frame);
+            settingsField.SetValue(chd, frame);
         }
 
         // A cube facing inward, so the camera sees its walls from inside
