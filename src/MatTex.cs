@@ -177,13 +177,13 @@ namespace HatHunt
                         {
                             // Rib: alternating knit/purl columns with varying stitch contrast.
                             float tu = u * 40, tv = v * 26;
-                            float col2 = Frac(tu);
+                            float colFrac = Frac(tu);
                             // The left half of each column is knit and the right half is purl.
-                            int purl = col2 < 0.5f ? 0 : 1;
+                            int purl = colFrac < 0.5f ? 0 : 1;
                             float sign = purl == 0 ? 1f : -1f;               // purl stitches bias the other way
-                            float weave = 0.5f + 0.5f * Mathf.Cos(2 * Mathf.PI * (col2 * 2f + Frac(tv) * sign));
+                            float weave = 0.5f + 0.5f * Mathf.Cos(2 * Mathf.PI * (colFrac * 2f + Frac(tv) * sign));
                             // Dims both ends of each column, so a dark seam runs between columns.
-                            float edge = Smooth(0f, 0.12f, col2) * Smooth(1f, 0.88f, col2);
+                            float edge = Smooth(0f, 0.12f, colFrac) * Smooth(1f, 0.88f, colFrac);
                             float bl = PNoise(u * 320, v * 160, 320, 160, seed + 5);
                             hLum = weave * edge * 0.85f + bl * 0.15f;
                             cm = 0.68f + 0.38f * hLum;
@@ -239,9 +239,9 @@ namespace HatHunt
                             // Checkerboard of over/under cells whose counts, 120 by 60, match the
                             // warp and weft frequencies.
                             int over = Mathf.FloorToInt(u * 120) + Mathf.FloorToInt(v * 60);
-                            bool w = Mod(over, 2) == 0;
+                            bool warpOnTop = Mod(over, 2) == 0;
                             float slub = Fbm(u, v, 24, 12, 3, seed);
-                            hLum = (w ? wv : wf) * 0.5f + slub * 0.3f;
+                            hLum = (warpOnTop ? wv : wf) * 0.5f + slub * 0.3f;
                             cm = 0.88f + 0.12f * hLum + 0.1f * (slub - 0.5f);
                             g = 0.16f;
                             break;
@@ -410,8 +410,8 @@ namespace HatHunt
                     int idx = y * W + x;
                     // Neighbours wrap at the edges, so the normal map tiles like the height does.
                     float hL = height[y * W + Mod(x - 1, W)], hR = height[y * W + Mod(x + 1, W)];
-                    float hD = height[Mod(y - 1, H) * W + x], hU2 = height[Mod(y + 1, H) * W + x];
-                    float dx = (hL - hR) * scale, dy = (hD - hU2) * scale;
+                    float hD = height[Mod(y - 1, H) * W + x], hU = height[Mod(y + 1, H) * W + x];
+                    float dx = (hL - hR) * scale, dy = (hD - hU) * scale;
                     float dz = 1f;
                     // dz starts at 1, so the length is at least 1 and the normal always points
                     // outward (blue at least 127).
