@@ -131,12 +131,12 @@ public static class TerminalMenu
             return;
         try
         {
-            // This local shadows the static page field. Only the rendered text is meant here.
-            string page = Render();
+            // The rendered text of the current page.
+            string text = Render();
             // modifyingText is raised only across the assignment of the new page text.
             SetModifying(true);
-            term.screenText.text = page;
-            term.currentText = page;
+            term.screenText.text = text;
+            term.currentText = text;
             // textAdded is reset together with both text fields, so the terminal sees no typed
             // input after a redraw.
             term.textAdded = 0;
