@@ -172,7 +172,7 @@ namespace HatHunt
                 w.Write(EvCrateFx);
                 w.Write(p.x); w.Write(p.y); w.Write(p.z);
                 w.Write(q.x); w.Write(q.y); w.Write(q.z); w.Write(q.w);
-                w.Write((byte)t); HatNet.WriteKey(w, (HatKey?)key);
+                w.Write((byte)t); HatNet.WriteKey(w, key);
             }));
 
         public static void Host_SyncTo(ulong client)

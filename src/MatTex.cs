@@ -422,7 +422,7 @@ namespace HatHunt
 
                     set.Albedo[idx] = col[idx];
                     // Mask: R = metallic, G = clear-coat, B = full, A = gloss.
-                    set.Mask[idx] = new Color32((byte)(metal[idx] * 255f), (byte)(coat[idx] * 255f), (byte)255, (byte)(gloss[idx] * 255f));
+                    set.Mask[idx] = new Color32((byte)(metal[idx] * 255f), (byte)(coat[idx] * 255f), 255, (byte)(gloss[idx] * 255f));
                 }
             return set;
         }

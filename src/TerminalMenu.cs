@@ -330,7 +330,7 @@ public static class TerminalMenu
                 for (int i = 0; i < 4; i++)
                 {
                     int ci = i;
-                    r.Add(new Item(Collection.Crates[i] + "x " + Economy.CrateName(i), () => { crate = (CrateType)(byte)ci; Go(Page.CrateConfirm); },
+                    r.Add(new Item(Collection.Crates[i] + "x " + Economy.CrateName(i), () => { crate = (CrateType)ci; Go(Page.CrateConfirm); },
                         Collection.Crates[i] <= 0));
                 }
                 break;
