@@ -301,7 +301,7 @@ namespace HatHunt
                 Quaternion q = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                 // Clamping makes any out-of-range byte fall back to a valid crate type, e.g. 7
                 // becomes 3.
-                var t = (CrateType)Mathf.Clamp(r.ReadByte(), 0, 3);
+                var t = (CrateType)Mathf.Clamp(r.ReadByte(), 0, Economy.CrateTypeCount - 1);
                 HatKey? key = HatNet.ReadKey(r);
                 CrateFx.Play(p, q, t, key);
             }
@@ -331,7 +331,7 @@ namespace HatHunt
                 // Only a keyed hat that is inside the factory can become a runaway.
                 if (ra != null && ra.HasKey && ra.isInFactory)
                 {
-                    WorldLoot.Host_SetFlags(ra, 1);
+                    WorldLoot.Host_SetFlags(ra, ItemFlags.Runaway);
                     // A runaway gets 3 hops.
                     runaways.Add(new Runaway { Item = ra, Hops = 3, CalmUntil = 0f });
                     Plugin.Log.LogInfo("HatHunt: one of today's hats is a runaway.");
@@ -565,7 +565,7 @@ namespace HatHunt
             ra.Hops--;
             if (moved == null) { ra.Item = null; return; }
             // mark the new one as a runaway too
-            WorldLoot.Host_SetFlags(moved, (byte)(ra.Hops <= 0 ? 3 : 1));
+            WorldLoot.Host_SetFlags(moved, (byte)(ra.Hops <= 0 ? ItemFlags.Runaway | ItemFlags.Tired : ItemFlags.Runaway));
             ra.Item = moved;
             // A 2.5 s calm after each hop.
             ra.CalmUntil = Time.time + 2.5f;

@@ -327,7 +327,7 @@ public static class TerminalMenu
                 break;
             case Page.Crates:
                 // Exactly four crate types. The row index doubles as the CrateType value.
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < Economy.CrateTypeCount; i++)
                 {
                     int ci = i;
                     r.Add(new Item(Collection.Crates[i] + "x " + Economy.CrateName(i), () => { crate = (CrateType)ci; Go(Page.CrateConfirm); },
