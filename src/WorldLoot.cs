@@ -168,9 +168,9 @@ namespace HatHunt
                     else info.Crate = (CrateType)Mathf.Clamp(r.ReadByte(), 0, 3);
                     ItemData.ById[id] = info;
 
-                    var objs = NetworkManager.Singleton;
-                    if (objs == null || objs.SpawnManager == null) continue;
-                    if (!objs.SpawnManager.SpawnedObjects.TryGetValue(id, out var no) || no == null) continue;
+                    var nm = NetworkManager.Singleton;
+                    if (nm == null || nm.SpawnManager == null) continue;
+                    if (!nm.SpawnManager.SpawnedObjects.TryGetValue(id, out var no) || no == null) continue;
                     var hat = no.GetComponent<HatItem>();
                     if (hat != null && kind == 1) { hat.SetKey(info.Key); hat.SetFlags(flags); }
                     var crate = no.GetComponent<CrateItem>();
@@ -189,9 +189,9 @@ namespace HatHunt
         {
             for (int tries = 0; tries < 8 && scrap.Count > 0; tries++)
             {
-                var host = scrap[Rng.Next(scrap.Count)];
+                var anchor = scrap[Rng.Next(scrap.Count)];
                 var off = new Vector3((float)Rng.NextDouble() - 0.5f, 0f, (float)Rng.NextDouble() - 0.5f) * 0.9f;
-                var probe = host.transform.position + off + Vector3.up * 1.2f;
+                var probe = anchor.transform.position + off + Vector3.up * 1.2f;
                 if (Physics.Raycast(probe, Vector3.down, out var hit, 4f,
                     StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
                     return hit.point + Vector3.up * 0.25f;
@@ -275,8 +275,8 @@ namespace HatHunt
         {
             if (!HatNet.IsHost) return;
             ulong id; using (var r = HatNet.Reader(data)) id = r.ReadUInt64();
-            var objs = Unity.Netcode.NetworkManager.Singleton;
-            if (objs == null || !objs.SpawnManager.SpawnedObjects.TryGetValue(id, out var no) || no == null) return;
+            var nm = Unity.Netcode.NetworkManager.Singleton;
+            if (nm == null || !nm.SpawnManager.SpawnedObjects.TryGetValue(id, out var no) || no == null) return;
             var crate = no.GetComponent<CrateItem>();
             if (crate == null || crate.isHeld) return;  // nobody sneaks one out mid-air
 
