@@ -124,8 +124,8 @@ namespace HatHunt
                 if (prefab.GetComponent<BoxCollider>() == null) continue;
                 if (prefab.GetComponentInChildren<ScanNodeProperties>(true) == null) continue;
                 int score = 0;
-                string nm2 = item.itemName.ToLowerInvariant();
-                if (nm2.Contains("mug") || nm2.Contains("cup") || nm2.Contains("cube") || nm2.Contains("bottle") || nm2.Contains("teeth")) score += 10;
+                string lowerName = item.itemName.ToLowerInvariant();
+                if (lowerName.Contains("mug") || lowerName.Contains("cup") || lowerName.Contains("cube") || lowerName.Contains("bottle") || lowerName.Contains("teeth")) score += 10;
                 score -= prefab.GetComponentsInChildren<Component>(true).Length;
                 if (score > bestScore) { bestScore = score; best = prefab; }
             }
