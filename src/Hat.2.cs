@@ -90,8 +90,8 @@ namespace HatHunt
             {
                 // Legs sit at 45, 135, 225 and 315 degrees, between the arm directions of the
                 // upper tier.
-                float a = (i * 90f + 45f) * Mathf.Deg2Rad;
-                Vector3 legDir = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
+                float angle = (i * 90f + 45f) * Mathf.Deg2Rad;
+                Vector3 legDir = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
                 HatVisuals.PropStick(t, wood, new Vector3(0f, 0.18f, 0f) + legDir * 0.03f, legDir * 0.34f + up * 0.01f, 0.022f);
                 HatVisuals.PropPart(t, HatVisuals.SphereMesh, brass, legDir * 0.34f + up * 0.02f,
                                     Quaternion.identity, Vector3.one * 0.04f);
@@ -110,10 +110,10 @@ namespace HatHunt
             for (int i = 0; i < PegsPerPage; i++)
             {
                 bool upper = i >= 4;
-                int o = i % 4;
+                int arm = i % 4;
                 // Upper arms point at 0/90/180/270 degrees (0 being +Z, since dir is sin/cos). The
                 // lower tier is turned 45 degrees so the two tiers interleave.
-                float angle = (o * 90 + (upper ? 0 : 45)) * Mathf.Deg2Rad;
+                float angle = (arm * 90 + (upper ? 0 : 45)) * Mathf.Deg2Rad;
                 Vector3 dir = new Vector3(Mathf.Sin(angle), 0, Mathf.Cos(angle));
                 float tierY = upper ? 1.64f : 1.24f;
 
