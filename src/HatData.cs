@@ -272,7 +272,7 @@ namespace HatHunt
             // adjective follows the rarity tier, the suffix the first perk
             string[] tierAdj = Adjectives[tier];
             List<string> parts = new List<string> { tierAdj[rng.Next(tierAdj.Length)] };
-            if ((int)hat.Design.Wig != (int)WigStyle.None) {
+            if (hat.Design.Wig != WigStyle.None) {
                 string wigWord = hat.Design.Decors.Count > 0 ? HatDesign.WigDecorWord(hat.Design.Decors[0].Type) : null;
                 if (wigWord != null) parts.Add(wigWord);
                 if (hat.Design.TwoTone) parts.Add("Two-Tone");
