@@ -130,8 +130,7 @@ namespace HatHunt
 
                 // The pivot sits 0.015 above the brass ball, with Y up and Z along the arm, so
                 // hats placed on it face outward.
-                var tip = HatVisuals.PropPivot(t, "peg" + i, end + up * 0.015f, Quaternion.LookRotation(dir, up));
-                pegTips[i] = tip;
+                pegTips[i] = HatVisuals.PropPivot(t, "peg" + i, end + up * 0.015f, Quaternion.LookRotation(dir, up));
             }
 
             // The little sign on the central column.
