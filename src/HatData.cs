@@ -215,8 +215,8 @@ namespace HatHunt
             // The else-if draws a second value, so wigs come out about 0.75 × 0.27 ≈ 20% of the
             // time and the classic design about 55%. This stream depends on the seed only, so
             // rarity never changes the style family.
-            if (style.NextDouble() < 0.25) hat.Design = HatDesign.GenerateAnime(style, key.Rarity);
-            else if (style.NextDouble() < 0.27) hat.Design = HatDesign.GenerateWig(style, key.Rarity);
+            if (style.NextDouble() < HatDesign.AnimeChance) hat.Design = HatDesign.GenerateAnime(style, key.Rarity);
+            else if (style.NextDouble() < HatDesign.WigChance) hat.Design = HatDesign.GenerateWig(style, key.Rarity);
             else hat.Design = HatDesign.Generate(rng, key.Rarity);
             HatDesign.AssignLooks(hat.Design, key.Seed, key.Rarity);
 

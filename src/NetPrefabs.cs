@@ -83,8 +83,8 @@ namespace HatHunt
                     {
                         // Scaled by 1.75, giving center (0, 0.28, 0) and size (0.805, 0.56,
                         // 0.595).
-                        crateBox.center = new Vector3(0f, 0.16f, 0f) * 1.75f;
-                        crateBox.size = new Vector3(0.46f, 0.32f, 0.34f) * 1.75f;
+                        crateBox.center = new Vector3(0f, 0.16f, 0f) * CrateItem.ModelScale;
+                        crateBox.size = new Vector3(0.46f, 0.32f, 0.34f) * CrateItem.ModelScale;
                     }
 
                     // Only added when a template was found. The rack below does not depend on the

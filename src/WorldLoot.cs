@@ -299,7 +299,7 @@ namespace HatHunt
 
         static System.Collections.IEnumerator DelayedCrateHat(HatKey key, Vector3 pos, bool inFactory, int idx, CrateType t)
         {
-            yield return new WaitForSeconds(1.45f);
+            yield return new WaitForSeconds(CrateFx.HatRevealTime);
             if (!HatNet.IsHost) yield break;
             Host_SpawnHat(key, pos, inFactory);
             var hat = HatGen.Generate(key);
