@@ -115,7 +115,7 @@ namespace HatHunt
             var renderers = model.GetComponentsInChildren<Renderer>(true);
             if (renderers.Length == 0) return;
             Bounds b = new Bounds();
-            bool first = false;
+            bool hasBounds = false;
             // Bounds are gathered in the item's own space. Transforming all eight mesh-bound
             // corners keeps rotated parts inside the box.
             var toLocal = transform.worldToLocalMatrix;
@@ -129,10 +129,10 @@ namespace HatHunt
                     // Bits 0, 1 and 2 of i pick the sign on x, y and z.
                     Vector3 lc = mb.center + Vector3.Scale(mb.extents, new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1));
                     Vector3 p = m.MultiplyPoint3x4(lc);
-                    if (!first) { b = new Bounds(p, Vector3.zero); first = true; } else b.Encapsulate(p);
+                    if (!hasBounds) { b = new Bounds(p, Vector3.zero); hasBounds = true; } else b.Encapsulate(p);
                 }
             }
-            if (!first) return;
+            if (!hasBounds) return;
             // every hat rests the same way: its lowest point a little above where the item is
             float lift = -(itemProperties != null ? itemProperties.verticalOffset : 0.06f);
             model.transform.localPosition += Vector3.up * (lift - b.min.y);
