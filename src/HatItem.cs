@@ -54,13 +54,13 @@ namespace HatHunt
             if (model != null && model.activeSelf == isPocketed) model.SetActive(!isPocketed);
 
             // the live ones twitch in place
-            if (model != null && (Flags & 1) != 0)
+            if (model != null && (Flags & ItemFlags.Runaway) != 0)
             {
                 // Once a hat has been held it stays in its rest pose for good.
                 if (isHeld || hasBeenHeld) { model.transform.localPosition = modelBase; model.transform.localRotation = Quaternion.identity; }
                 else
                 {
-                    bool alert = (Flags & 2) == 0;
+                    bool alert = (Flags & ItemFlags.Tired) == 0;
                     // Adding the object id offsets the phase so neighbouring hats don't twitch in
                     // step.
                     float t = Time.time * (alert ? 16f : 7f) + NetworkObjectId;
@@ -100,7 +100,7 @@ namespace HatHunt
                 {
                     scan.headerText = h.Name;
                     scan.subText = "Value: $" + scrapValue + "  [" + Key.Rarity + "]";
-                    if ((Flags & 1) != 0) scan.subText += (Flags & 2) == 0 ? "\n<color=#7FE7FF>It's... twitching?</color>" : "\n<color=#7FE7FF>It's panting. Grab it!</color>";
+                    if ((Flags & ItemFlags.Runaway) != 0) scan.subText += (Flags & ItemFlags.Tired) == 0 ? "\n<color=#7FE7FF>It's... twitching?</color>" : "\n<color=#7FE7FF>It's panting. Grab it!</color>";
                 }
                 var mr = model.GetComponentInChildren<MeshRenderer>();
                 if (mr != null) mainObjectRenderer = mr;
