@@ -8,7 +8,7 @@ namespace HatHunt
     {
         public static readonly List<HatKey> Hats = new List<HatKey>();
         public static int EquippedIndex = -1;
-        public static readonly int[] Crates = new int[4];   // owned crates by type, unopened
+        public static readonly int[] Crates = new int[Economy.CrateTypeCount];   // owned crates by type, unopened
         public static int Keys;
         public static int Version;
 

@@ -101,7 +101,7 @@ namespace HatHunt
             base.LoadItemSaveData(saveData);
             // Clamped to the four types, so 0 or an out-of-range value loads as a valid type; for
             // example, saveData 0 loads as type 0.
-            Type = (CrateType)Mathf.Clamp(saveData - 1, 0, 3);
+            Type = (CrateType)Mathf.Clamp(saveData - 1, 0, Economy.CrateTypeCount - 1);
             HasType = true;
             built = false;
         }
