@@ -154,7 +154,7 @@ namespace HatHunt
             if (!buttonDown || !IsOwner || playerHeldBy == null || !HasKey) return;
             // Copied so the message carries this key even after the object is despawned.
             var k = Key;
-            HatNet.ToHost("HatHunt.ClaimHat", HatNet.Build(w => HatNet.WriteKey(w, k)));
+            HatNet.ToHost(HatNet.MsgClaimHat, HatNet.Build(w => HatNet.WriteKey(w, k)));
             playerHeldBy.DespawnHeldObject();
         }
 

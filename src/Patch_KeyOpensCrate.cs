@@ -32,7 +32,7 @@ namespace HatHunt
                     if (crate != null && !crate.isHeld && crate.NetworkObject != null && crate.NetworkObject.IsSpawned)
                     {
                         ulong id = crate.NetworkObjectId;
-                        HatNet.ToHost("HatHunt.OpenCrate", HatNet.Build(w => w.Write(id)));
+                        HatNet.ToHost(HatNet.MsgOpenCrate, HatNet.Build(w => w.Write(id)));
                         // The key is consumed locally without waiting for the host's answer.
                         __instance.playerHeldBy.DespawnHeldObject();
                         HatInteraction.Flash("*click*  The lock gives way...", 2f);
