@@ -29,7 +29,7 @@ namespace HatHunt
                     load = null;
                     if (clip != null) return clip;
                 }
-                clip = Tune();
+                clip = Placeholder();
                 return clip;
             }
         }
@@ -45,6 +45,6 @@ namespace HatHunt
         }
 
         // The music is recorded audio the mod doesn't ship: without the file, a blank 8 s loop stands in.
-        private static AudioClip Tune() => AudioClip.Create("hh_shop_music", 44100 * 8, 1, 44100, false);
+        private static AudioClip Placeholder() => AudioClip.Create("hh_shop_music", 44100 * 8, 1, 44100, false);
     }
 }
