@@ -106,10 +106,10 @@ namespace HatHunt
         }
 
         private static void Host_Grant(int playerIdx, byte kind, byte crate, int count, byte how)
-            => HatNet.ToAll("HatHunt.Grant", HatNet.Build(w => { w.Write(playerIdx); w.Write(kind); w.Write(crate); w.Write(count); w.Write(how); }));
+            => HatNet.ToAll(HatNet.MsgGrant, HatNet.Build(w => { w.Write(playerIdx); w.Write(kind); w.Write(crate); w.Write(count); w.Write(how); }));
 
         private static void Host_Notice(ulong client, string text)
-            => HatNet.ToClient("HatHunt.Notice", client, HatNet.Build(w => w.Write(text)));
+            => HatNet.ToClient(HatNet.MsgNotice, client, HatNet.Build(w => w.Write(text)));
 
         // -------------------------------------------------------------- trade up
         public static void Host_OnTrade(ulong sender, byte[] data)
@@ -164,7 +164,7 @@ namespace HatHunt
         public static void Host_PrepareStock()
         {
             if (!HatNet.IsHost || HatManager.Instance == null) return;
-            if (Host_EnsureStock()) HatNet.ToAll("HatHunt.Stock", StockPayload());
+            if (Host_EnsureStock()) HatNet.ToAll(HatNet.MsgStock, StockPayload());
         }
 
         // Days spent in the current save (0 when there is no round yet).
@@ -341,8 +341,8 @@ namespace HatHunt
         {
             if (!HatNet.IsHost) return;
             // New stock goes to everyone, so no one keeps yesterday's stock and slot numbers.
-            if (Host_EnsureStock()) HatNet.ToAll("HatHunt.Stock", StockPayload());
-            else HatNet.ToClient("HatHunt.Stock", client, StockPayload());
+            if (Host_EnsureStock()) HatNet.ToAll(HatNet.MsgStock, StockPayload());
+            else HatNet.ToClient(HatNet.MsgStock, client, StockPayload());
         }
 
         // -------------------------------------------------------------- buying
@@ -375,9 +375,9 @@ namespace HatHunt
             else
             {
                 if (slot >= Stock.Count) { Host_Notice(sender, "No such store item."); return; }
-                if (Stock[slot].Sold) { Host_Notice(sender, "Sorry, that one just sold."); HatNet.ToAll("HatHunt.Stock", StockPayload()); return; }
+                if (Stock[slot].Sold) { Host_Notice(sender, "Sorry, that one just sold."); HatNet.ToAll(HatNet.MsgStock, StockPayload()); return; }
                 if (seen != null && !Stock[slot].Mystery && !Stock[slot].Display.Equals(seen.Value))
-                { Host_Notice(sender, "The stock just changed - take another look."); HatNet.ToAll("HatHunt.Stock", StockPayload()); return; }
+                { Host_Notice(sender, "The stock just changed - take another look."); HatNet.ToAll(HatNet.MsgStock, StockPayload()); return; }
                 cost = Stock[slot].Price;
             }
             if (t.groupCredits < cost) { Host_Notice(sender, "Not enough credits (" + cost + " needed, you have " + t.groupCredits + ")."); return; }
@@ -395,8 +395,8 @@ namespace HatHunt
             if (slot < 0)
             {
                 if (WorldLoot.Host_SpawnVanillaKey(drop, false) == null) Host_Grant(idx, 0, 0, 1, 1);
-                HatNet.ToAll("HatHunt.Chat", HatNet.Build(w => w.Write("<color=#FFD54A>" + HatManager.PlayerName(idx) + "</color> bought a key from " + Vendors.Def.Name + ".")));
-                HatNet.ToClient("HatHunt.Notice", sender, HatNet.Build(w => w.Write(Vendors.Def.Name + " slides a key across the counter.")));
+                HatNet.ToAll(HatNet.MsgChat, HatNet.Build(w => w.Write("<color=#FFD54A>" + HatManager.PlayerName(idx) + "</color> bought a key from " + Vendors.Def.Name + ".")));
+                HatNet.ToClient(HatNet.MsgNotice, sender, HatNet.Build(w => w.Write(Vendors.Def.Name + " slides a key across the counter.")));
             }
             else
             {
@@ -428,10 +428,10 @@ namespace HatHunt
                 }
                 if (spawned)
                 {
-                    HatNet.ToAll("HatHunt.Chat", HatNet.Build(w => w.Write(chat)));
-                    HatNet.ToClient("HatHunt.Notice", sender, HatNet.Build(w => w.Write(mine)));
+                    HatNet.ToAll(HatNet.MsgChat, HatNet.Build(w => w.Write(chat)));
+                    HatNet.ToClient(HatNet.MsgNotice, sender, HatNet.Build(w => w.Write(mine)));
                 }
-                HatNet.ToAll("HatHunt.Stock", StockPayload());
+                HatNet.ToAll(HatNet.MsgStock, StockPayload());
             }
         }
 
@@ -472,12 +472,12 @@ namespace HatHunt
                 if (Stock[i].PreOwned && !Stock[i].Sold) { poCount++; if (poCount >= 6) Stock.RemoveAt(i); }
             int resalePrice = VendorPrice(hk, rng); // resale at the vendor's rates
             Stock.Add(new StoreItem { Key = hk, Price = resalePrice, ListPrice = resalePrice, PreOwned = true });
-            HatNet.ToAll("HatHunt.Stock", StockPayload());
+            HatNet.ToAll(HatNet.MsgStock, StockPayload());
 
             var hat = HatGen.Generate(hk);
             string who = "<color=#FFD54A>" + HatManager.PlayerName(idx) + "</color>";
-            HatNet.ToAll("HatHunt.Chat", HatNet.Build(w => w.Write(who + " sold a <color=" + HatGen.RarityHex(hk.Rarity) + ">[" + hk.Rarity + "]</color> " + hat.RichName() + " to " + Vendors.Def.Name + " for $" + price + ".")));
-            HatNet.ToClient("HatHunt.SellOk", sender, HatNet.Build(w => { HatNet.WriteKey(w, hk); w.Write(price); }));
+            HatNet.ToAll(HatNet.MsgChat, HatNet.Build(w => w.Write(who + " sold a <color=" + HatGen.RarityHex(hk.Rarity) + ">[" + hk.Rarity + "]</color> " + hat.RichName() + " to " + Vendors.Def.Name + " for $" + price + ".")));
+            HatNet.ToClient(HatNet.MsgSellOk, sender, HatNet.Build(w => { HatNet.WriteKey(w, hk); w.Write(price); }));
         }
 
         // ---------------------------------------------------------- client: request
@@ -488,7 +488,7 @@ namespace HatHunt
             if (!CanShop()) return "The booth only trades at the Company.";
             if (!Collection.Hats.Contains(k)) return "You don't have that hat any more.";
             SetPending(Pending.Sell);
-            HatNet.ToHost("HatHunt.Sell", HatNet.Build(w => HatNet.WriteKey(w, k)));
+            HatNet.ToHost(HatNet.MsgSell, HatNet.Build(w => HatNet.WriteKey(w, k)));
             return null;
         }
 
@@ -619,7 +619,7 @@ namespace HatHunt
             if (tier == Rarity.Legendary) return "Legendary is already the top rarity.";
             pendingTrade = new List<HatKey>(chosen);
             SetPending(Pending.Trade);
-            HatNet.ToHost("HatHunt.Trade", HatNet.Build(w => { w.Write(chosen.Count); foreach (var k in chosen) HatNet.WriteKey(w, k); }));
+            HatNet.ToHost(HatNet.MsgTrade, HatNet.Build(w => { w.Write(chosen.Count); foreach (var k in chosen) HatNet.WriteKey(w, k); }));
             return null;
         }
 
@@ -642,7 +642,7 @@ namespace HatHunt
             if (Collection.Keys <= 0) return "You need a Hat Key. Buy one at the shady booth at the Company.";
             pendingCrate = t;
             SetPending(Pending.Open);
-            HatNet.ToHost("HatHunt.Open", HatNet.Build(w => w.Write((byte)t)));
+            HatNet.ToHost(HatNet.MsgOpen, HatNet.Build(w => w.Write((byte)t)));
             return null;
         }
 
@@ -659,7 +659,7 @@ namespace HatHunt
             // Ask the host to drop the bought item just in front of the booth.
             Vector3? drop = null;
             if (HatBooth.Instance != null) drop = HatBooth.Instance.transform.TransformPoint(new Vector3(UnityEngine.Random.Range(-0.4f, 0.4f), 0.4f, 1.15f));
-            HatNet.ToHost("HatHunt.Buy", HatNet.Build(w => { w.Write(slot); w.Write(1); w.Write(drop.HasValue); if (drop.HasValue) { w.Write(drop.Value.x); w.Write(drop.Value.y); w.Write(drop.Value.z); } HatNet.WriteKey(w, slot < 0 || Stock[slot].Mystery ? default(HatKey?) : Stock[slot].Display); }));
+            HatNet.ToHost(HatNet.MsgBuy, HatNet.Build(w => { w.Write(slot); w.Write(1); w.Write(drop.HasValue); if (drop.HasValue) { w.Write(drop.Value.x); w.Write(drop.Value.y); w.Write(drop.Value.z); } HatNet.WriteKey(w, slot < 0 || Stock[slot].Mystery ? default(HatKey?) : Stock[slot].Display); }));
             return null;
         }
 

@@ -120,8 +120,8 @@ namespace HatHunt
                     // with no stock.
                     Economy.Host_PrepareStock();
                     // VendorPayload reads the static fields, so they must be set before this call.
-                    HatNet.ToAll("HatHunt.Encounter", VendorPayload());
-                    HatNet.ToAll("HatHunt.Chat", HatNet.Build(w => w.Write(
+                    HatNet.ToAll(HatNet.MsgEncounter, VendorPayload());
+                    HatNet.ToAll(HatNet.MsgChat, HatNet.Build(w => w.Write(
                         $"<color=#FFD54A>Psst...</color> <color={Vendors.Def.Hex}>{Vendors.Def.Name}</color> " +
                         "set up a booth outside, not far from the ship. Hats & keys, credits only.")));
                     Plugin.Log.LogInfo($"HatHunt: the vendor set up shop at {pos}");
@@ -131,7 +131,7 @@ namespace HatHunt
             {
                 VendorActive = false;   // company moon or chance miss
                 // Tells clients the vendor is gone.
-                HatNet.ToAll("HatHunt.Encounter", VendorPayload());
+                HatNet.ToAll(HatNet.MsgEncounter, VendorPayload());
             }
 
             // Host_OnLevelLoot queues the rumour and guard, and they are only released here at
@@ -141,7 +141,7 @@ namespace HatHunt
                 // Copied to a local because the field is cleared right after, while the lambda
                 // captures the value.
                 string r = pendingRumour;
-                HatNet.ToAll("HatHunt.Chat", HatNet.Build(w => w.Write(r)));
+                HatNet.ToAll(HatNet.MsgChat, HatNet.Build(w => w.Write(r)));
                 pendingRumour = null;
             }
             if (pendingGuardAt != null)
@@ -167,7 +167,7 @@ namespace HatHunt
         });
 
         public static void Host_CrateFx(Vector3 p, Quaternion q, CrateType t, HatKey key) =>
-            HatNet.ToAll("HatHunt.Encounter", HatNet.Build(w =>
+            HatNet.ToAll(HatNet.MsgEncounter, HatNet.Build(w =>
             {
                 w.Write(EvCrateFx);
                 w.Write(p.x); w.Write(p.y); w.Write(p.z);
@@ -179,7 +179,7 @@ namespace HatHunt
         {
             // A joining client only receives a message when a vendor is active.
             if (!HatNet.IsHost || !VendorActive) return;
-            HatNet.ToClient("HatHunt.Encounter", client, VendorPayload());
+            HatNet.ToClient(HatNet.MsgEncounter, client, VendorPayload());
         }
 
         // outside-node spot on flat open ground near the ship, with room for the booth
@@ -492,7 +492,7 @@ namespace HatHunt
                     if (hat.playerHeldBy != null)
                     {
                         string who = hat.playerHeldBy.playerUsername;
-                        HatNet.ToAll("HatHunt.Chat", HatNet.Build(w =>
+                        HatNet.ToAll(HatNet.MsgChat, HatNet.Build(w =>
                             w.Write($"<color=#FFD54A>{who}</color> caught the runaway hat!")));
                     }
                     continue;
@@ -572,7 +572,7 @@ namespace HatHunt
 
             string line = ra.Hops <= 0 ? "The hat scurries away... it looks exhausted." : "The hat <b>skitters off</b> into the dark!";
             // The flash goes only to the spooker, while the chat line goes to everyone once.
-            HatNet.ToClient("HatHunt.Encounter", spooker.actualClientId, HatNet.Build(w =>
+            HatNet.ToClient(HatNet.MsgEncounter, spooker.actualClientId, HatNet.Build(w =>
             {
                 w.Write(EvFlash); w.Write(line);
             }));
@@ -580,7 +580,7 @@ namespace HatHunt
             {
                 ra.Announced = true;
                 string who = spooker.playerUsername;
-                HatNet.ToAll("HatHunt.Chat", HatNet.Build(w =>
+                HatNet.ToAll(HatNet.MsgChat, HatNet.Build(w =>
                     w.Write($"<color=#FFD54A>{who}</color> spooked a <color=#7FE7FF>runaway hat</color>! Catch it!")));
             }
         }

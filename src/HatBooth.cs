@@ -645,7 +645,7 @@ namespace HatHunt {
                 // leaving, so the 4 s wait below counts from arrival.
                 if (sceneSeenAt < 0f) {
                     sceneSeenAt = Time.time;
-                    if (HatNet.Online && !HatNet.IsHost) HatNet.ToHost("HatHunt.StoreReq", System.Array.Empty<byte>());
+                    if (HatNet.Online && !HatNet.IsHost) HatNet.ToHost(HatNet.MsgStoreReq, System.Array.Empty<byte>());
                 }
                 if (HatNet.IsHost) Economy.Host_PrepareStock();
                 else if (HatNet.Online && Economy.LastStockAt < sceneSeenAt && Time.time < sceneSeenAt + 4f) return;
@@ -671,7 +671,7 @@ namespace HatHunt {
             // Reading Clip starts its load early, and any failure here is ignored because TickSong
             // reads it again.
             try { var _ = ShopMusic.Clip; } catch { }   // warm the clip before the first open
-            if (HatNet.Online) HatNet.ToHost("HatHunt.StoreReq", System.Array.Empty<byte>());
+            if (HatNet.Online) HatNet.ToHost(HatNet.MsgStoreReq, System.Array.Empty<byte>());
             Plugin.Log.LogInfo($"HatHunt: {Vendors.Get(Instance.Vendor).Name}'s booth set up at {pos}" + (moon ? " (on a moon)" : ""));
         }
 

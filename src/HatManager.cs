@@ -220,7 +220,7 @@ namespace HatHunt
                 helloSent = true;
                 SetLocalWorn();
                 HatKey? k = Collection.Equipped;
-                HatNet.ToHost("HatHunt.Hello", HatNet.Build(w => HatNet.WriteKey(w, k)));
+                HatNet.ToHost(HatNet.MsgHello, HatNet.Build(w => HatNet.WriteKey(w, k)));
             }
 
             try { HandleInput(local); }
@@ -374,7 +374,7 @@ namespace HatHunt
             }
 
             if (kb[debugKey].wasPressedThisFrame && HatNet.Online)
-                HatNet.ToHost("HatHunt.Debug", new byte[0]);
+                HatNet.ToHost(HatNet.MsgDebug, new byte[0]);
         }
 
         void Cycle(int dir)
@@ -410,7 +410,7 @@ namespace HatHunt
                 // WearSync.
                 SetLocalWorn();
                 HatKey? k = Collection.Equipped;
-                HatNet.ToHost("HatHunt.Wear", HatNet.Build(w => HatNet.WriteKey(w, k)));
+                HatNet.ToHost(HatNet.MsgWear, HatNet.Build(w => HatNet.WriteKey(w, k)));
             }
         }
 
@@ -483,7 +483,7 @@ namespace HatHunt
             // The count and the entries both come from this one copy, so the count always matches
             // the entries.
             List<KeyValuePair<int, HatKey>> snapshot = new List<KeyValuePair<int, HatKey>>(worn);
-            HatNet.ToAll("HatHunt.WearSync", HatNet.Build(w =>
+            HatNet.ToAll(HatNet.MsgWearSync, HatNet.Build(w =>
             {
                 w.Write(snapshot.Count);
                 foreach (KeyValuePair<int, HatKey> kv in snapshot)
@@ -507,7 +507,7 @@ namespace HatHunt
 
         void Host_SendMarked(ulong client)
         {
-            HatNet.ToClient("HatHunt.Marked", client, MarkedPayload());
+            HatNet.ToClient(HatNet.MsgMarked, client, MarkedPayload());
         }
 
         float PlayerFortune(int idx)
@@ -536,7 +536,7 @@ namespace HatHunt
                 spawned.Add(go);
             }
 
-            if (spawned.Count == 0) { HatNet.ToAll("HatHunt.Marked", MarkedPayload()); return; }
+            if (spawned.Count == 0) { HatNet.ToAll(HatNet.MsgMarked, MarkedPayload()); return; }
 
             // Hidden hats: a level's hat count (HatsPerMoonMin..Max, rolled as the level loot rolls
             // it), each in a different piece of loose scrap picked at random.
@@ -557,7 +557,7 @@ namespace HatHunt
 
             // Sent after the level loot spawns, so clients receive whatever marks exist at that
             // point.
-            HatNet.ToAll("HatHunt.Marked", MarkedPayload());
+            HatNet.ToAll(HatNet.MsgMarked, MarkedPayload());
         }
 
         /// <summary>Several times a second the host checks: did anyone pick up marked scrap? Did anyone leave?</summary>
@@ -614,7 +614,7 @@ namespace HatHunt
 
                     // Resend the shrunken mark list after each claim so clients drop that item's
                     // hint.
-                    HatNet.ToAll("HatHunt.Marked", MarkedPayload());
+                    HatNet.ToAll(HatNet.MsgMarked, MarkedPayload());
                 }
             }
         }
@@ -651,7 +651,7 @@ namespace HatHunt
         public void Host_GiveHat(int playerIdx, HatKey key, FoundReason reason, string extra = null)
         {
             Plugin.Log.LogInfo("HatHunt: gave hat " + key.Serialize() + " to player " + playerIdx + " (" + reason + ")");
-            HatNet.ToAll("HatHunt.Found", HatNet.Build(w =>
+            HatNet.ToAll(HatNet.MsgFound, HatNet.Build(w =>
             {
                 w.Write(playerIdx);
                 HatNet.WriteKey(w, key);

@@ -121,7 +121,7 @@ namespace HatHunt
                 if (stage == null) BuildStage();
                 // With no stock list yet, the host is asked again. The window still opens, since
                 // the key entry works without it.
-                if (Economy.Stock.Count == 0 && HatNet.Online) HatNet.ToHost("HatHunt.StoreReq", new byte[0]);     // list not here yet — ask again
+                if (Economy.Stock.Count == 0 && HatNet.Online) HatNet.ToHost(HatNet.MsgStoreReq, new byte[0]);     // list not here yet — ask again
                 tab = Tab.Buy;
                 // The entry at index Stock.Count is the key. A negative focus highlights it, and a
                 // focus past the stock is clamped onto it. With 6 items, both -1 and 9 give 6.

@@ -272,7 +272,7 @@ public static class TerminalMenu
                 {
                     // When online, fresh stock is requested from the host. The page shows whatever
                     // Economy.Stock holds until the reply arrives.
-                    if (HatNet.Online) HatNet.ToHost("HatHunt.StoreReq", Array.Empty<byte>());
+                    if (HatNet.Online) HatNet.ToHost(HatNet.MsgStoreReq, Array.Empty<byte>());
                     Go(Page.Stock);
                 }));
                 r.Add(new Item("Exit", () => Close(false)));

@@ -123,7 +123,7 @@ namespace HatHunt
         static void Broadcast(ulong id)
         {
             var info = ItemData.ById[id];
-            HatNet.ToAll("HatHunt.ItemData", HatNet.Build(delegate(System.IO.BinaryWriter w) { w.Write(1); WriteInfo(w, id, info); }));
+            HatNet.ToAll(HatNet.MsgItemData, HatNet.Build(delegate(System.IO.BinaryWriter w) { w.Write(1); WriteInfo(w, id, info); }));
         }
 
         public static void Host_SyncTo(ulong client)
@@ -131,7 +131,7 @@ namespace HatHunt
             if (!HatNet.IsHost) return;
             Host_Prune();
             var all = new List<KeyValuePair<ulong, ItemInfo>>(ItemData.ById);
-            HatNet.ToClient("HatHunt.ItemData", client, HatNet.Build(delegate(System.IO.BinaryWriter w)
+            HatNet.ToClient(HatNet.MsgItemData, client, HatNet.Build(delegate(System.IO.BinaryWriter w)
             {
                 w.Write(all.Count);
                 foreach (var kv in all) WriteInfo(w, kv.Key, kv.Value);
@@ -303,7 +303,7 @@ namespace HatHunt
             if (!HatNet.IsHost) yield break;
             Host_SpawnHat(key, pos, inFactory);
             var hat = HatGen.Generate(key);
-            HatNet.ToAll("HatHunt.Chat", HatNet.Build(delegate(System.IO.BinaryWriter w)
+            HatNet.ToAll(HatNet.MsgChat, HatNet.Build(delegate(System.IO.BinaryWriter w)
             {
                 w.Write($"<color=#FFD54A>{HatManager.PlayerName(idx)}</color> cracked open a {Economy.CrateName((byte)t)}: <color={HatGen.RarityHex(key.Rarity)}>[{key.Rarity}]</color> {hat.RichName()}!");
             }));
