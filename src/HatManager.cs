@@ -789,7 +789,7 @@ namespace HatHunt
 
         /// <summary>Chat/tip helpers for the shop's RPCs.</summary>
         public static void ChatPublic(string msg) { Chat(msg); }
-        public static void TipPublic(string h, string b) { Tip(h, b); }
+        public static void TipPublic(string header, string body) { Tip(header, body); }
 
         public void Client_OnMarked(byte[] data)
         {

@@ -1069,7 +1069,7 @@ namespace HatHunt
             HatVisuals.PropPart(t, HatVisuals.SphereMesh, cloth, new Vector3(0.04f, 0.2f, -0.02f), Quaternion.Euler(0f, 0f, 12f), new Vector3(0.26f, 0.2f, 0.24f));
             HatVisuals.PropPart(t, HatVisuals.Frustum(0.26f, 0.25f, 0.025f, 20), rope, new Vector3(0f, 0.06f, 0f), Quaternion.identity, Vector3.one);
             Transform pivot = HatVisuals.PropPivot(t, "q", new Vector3(0f, 0.42f, 0f), Quaternion.identity);
-            TextMeshProUGUI tag = HatInteraction.WorldText(pivot, "<b>?</b>", Vector3.zero, Quaternion.identity, new Vector2(0.3f, 0.3f), 30f, new Color(0.8f, 0.6f, 1f));
+            HatInteraction.WorldText(pivot, "<b>?</b>", Vector3.zero, Quaternion.identity, new Vector2(0.3f, 0.3f), 30f, new Color(0.8f, 0.6f, 1f));
             pivot.gameObject.AddComponent<HatBob>().Amount = 0.03f;
             pivot.gameObject.AddComponent<FaceCamera>().Target = cam != null ? cam.transform : null;
             return root;
@@ -1297,7 +1297,7 @@ namespace HatHunt
             eventPill.transform.SetAsLastSibling();       // the today's-special banner sits in front of the preview
 
             // the vendor, bottom-left of the preview pane
-            Image portFrame = ImgBox(pr, "portraitFrame", 30f, 398f, 154f, 154f, new Color(0.62f, 0.42f, 0.16f, 0.95f));
+            ImgBox(pr, "portraitFrame", 30f, 398f, 154f, 154f, new Color(0.62f, 0.42f, 0.16f, 0.95f));
             portraitImg = Box(pr, "portrait", 32f, 400f, 150f, 150f).gameObject.AddComponent<RawImage>();
             portraitImg.raycastTarget = false;
             ImgBox(pr, "portraitNameBack", 32f, 528f, 150f, 22f, new Color(0f, 0f, 0f, 0.65f));

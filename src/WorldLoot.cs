@@ -57,7 +57,7 @@ namespace HatHunt
         public static HatItem Host_SpawnHat(HatKey key, Vector3 pos, bool inFactory, int value = -1)
         {
             if (!HatNet.IsHost || NetPrefabs.HatPrefab == null) return null;
-            int itemId = Registry.ItemId(key);
+            Registry.ItemId(key);
             var g = Spawn(NetPrefabs.HatPrefab, pos, Quaternion.Euler(0f, (float)Rng.NextDouble() * 360f, 0f),
                           value > 0 ? value : ValueFor(key), inFactory) as HatItem;
             if (g != null) Host_Register(g, key);
