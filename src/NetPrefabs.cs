@@ -368,7 +368,7 @@ namespace HatHunt
             var col = placement.AddComponent<BoxCollider>();
             // 0.3325 = 1.2825 - 0.95. Relative to the placement at y 0.95, the box runs from -0.95
             // to 2.565 - 0.95, so it spans the rack's origin up to 2.565.
-            col.center = new Vector3(0f, 0.33250004f, 0f);
+            col.center = new Vector3(0f, RackHalfHeight - RackYOffset, 0f);
             col.size = new Vector3(1.08f, 2.565f, 1.08f);
 
             // Ghost mesh for the placement preview.
