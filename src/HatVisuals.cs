@@ -884,53 +884,53 @@ namespace HatHunt
             // type.
             Material label = PropMaterial("crate_paint_" + (byte)type, SurfaceKind.Canvas, CratePaint[(byte)type], 0.5f, 64);
 
-            Quaternion no = Quaternion.identity;
+            Quaternion noRot = Quaternion.identity;
 
             // body, inside and the lid on its hinge pivot
-            Part(t, CubeMesh, wood, new Vector3(0f, 0.126f, 0f), no, new Vector3(0.44f, 0.252f, 0.32f));
+            Part(t, CubeMesh, wood, new Vector3(0f, 0.126f, 0f), noRot, new Vector3(0.44f, 0.252f, 0.32f));
             Part(t, CubeMesh, GetMaterial(new Color(0.06f, 0.045f, 0.03f), 0f, 0.1f),
-                new Vector3(0f, 0.253f, 0f), no, new Vector3(0.40f, 0.002f, 0.28f));
+                new Vector3(0f, 0.253f, 0f), noRot, new Vector3(0.40f, 0.002f, 0.28f));
 
             // The pivot sits on the back top edge and lid parts are offset +0.16 in z from it, so
             // turning the pivot about x swings the lid open like a hinge. Anything parented to the
             // lid moves with it.
-            Transform lid = Pivot(t, "lid", new Vector3(0f, 0.2492f, -0.16f), no);
-            Part(lid, CubeMesh, wood, new Vector3(0f, 0.0168f, 0.16f), no, new Vector3(0.45f, 0.0336f, 0.33f));
+            Transform lid = Pivot(t, "lid", new Vector3(0f, 0.2492f, -0.16f), noRot);
+            Part(lid, CubeMesh, wood, new Vector3(0f, 0.0168f, 0.16f), noRot, new Vector3(0.45f, 0.0336f, 0.33f));
 
             // three horizontal slats on the front and back
             for (int i = 0; i < 3; i++)
             {
                 float y = 0.05f + i * 0.085f;
-                Part(t, CubeMesh, slat, new Vector3(0f, y, 0.164f), no, new Vector3(0.4f, 0.055f, 0.012f));
-                Part(t, CubeMesh, slat, new Vector3(0f, y, -0.164f), no, new Vector3(0.4f, 0.055f, 0.012f));
+                Part(t, CubeMesh, slat, new Vector3(0f, y, 0.164f), noRot, new Vector3(0.4f, 0.055f, 0.012f));
+                Part(t, CubeMesh, slat, new Vector3(0f, y, -0.164f), noRot, new Vector3(0.4f, 0.055f, 0.012f));
             }
 
             // straps, on the body and the lid
             foreach (float x in new float[] { -0.1408f, 0.1408f })
             {
-                Part(t, CubeMesh, iron, new Vector3(x, 0.1246f, 0f), no, new Vector3(0.03f, 0.2552f, 0.336f));
-                Part(lid, CubeMesh, iron, new Vector3(x, 0.0168f, 0.16f), no, new Vector3(0.03f, 0.0456f, 0.338f));
+                Part(t, CubeMesh, iron, new Vector3(x, 0.1246f, 0f), noRot, new Vector3(0.03f, 0.2552f, 0.336f));
+                Part(lid, CubeMesh, iron, new Vector3(x, 0.0168f, 0.16f), noRot, new Vector3(0.03f, 0.0456f, 0.338f));
             }
 
             // corner blocks
             for (int sx = -1; sx <= 1; sx += 2)
                 for (int sz = -1; sz <= 1; sz += 2)
                 {
-                    Part(t, CubeMesh, iron, new Vector3(sx * 0.205f, 0.015f, sz * 0.145f), no, Vector3.one * 0.045f);
-                    Part(lid, CubeMesh, iron, new Vector3(sx * 0.205f, 0.0188f, 0.16f + sz * 0.145f), no, Vector3.one * 0.045f);
+                    Part(t, CubeMesh, iron, new Vector3(sx * 0.205f, 0.015f, sz * 0.145f), noRot, Vector3.one * 0.045f);
+                    Part(lid, CubeMesh, iron, new Vector3(sx * 0.205f, 0.0188f, 0.16f + sz * 0.145f), noRot, Vector3.one * 0.045f);
                 }
 
             // label on the lid
-            Part(lid, CubeMesh, label, new Vector3(0f, 0.0381f, 0.16f), no, new Vector3(0.1848f, 0.006f, 0.332f));
+            Part(lid, CubeMesh, label, new Vector3(0f, 0.0381f, 0.16f), noRot, new Vector3(0.1848f, 0.006f, 0.332f));
 
             // padlock
-            Transform pad = Pivot(t, "padlock", new Vector3(0f, 0.1736f, 0.18f), no);
-            Part(pad, CubeMesh, iron, new Vector3(0f, 0.03f, -0.012f), no, new Vector3(0.09f, 0.08f, 0.01f));
-            Part(pad, CubeMesh, brass, Vector3.zero, no, new Vector3(0.05f, 0.045f, 0.02f));
+            Transform pad = Pivot(t, "padlock", new Vector3(0f, 0.1736f, 0.18f), noRot);
+            Part(pad, CubeMesh, iron, new Vector3(0f, 0.03f, -0.012f), noRot, new Vector3(0.09f, 0.08f, 0.01f));
+            Part(pad, CubeMesh, brass, Vector3.zero, noRot, new Vector3(0.05f, 0.045f, 0.02f));
             Part(pad, Torus(0.016f, 0.004f, 16, 6), iron, new Vector3(0f, 0.028f, 0f),
                 Quaternion.Euler(90f, 0f, 0f), new Vector3(1f, 1f, 1.3f));
             Part(pad, SphereMesh, GetMaterial(new Color(0.05f, 0.05f, 0.05f), 0f, 0.4f),
-                new Vector3(0f, -0.005f, 0.0105f), no, new Vector3(0.008f, 0.012f, 0.002f));
+                new Vector3(0f, -0.005f, 0.0105f), noRot, new Vector3(0.008f, 0.012f, 0.002f));
 
             // a mark for the special crates
             if (gold)
@@ -938,23 +938,23 @@ namespace HatHunt
                 Material gleam = GetMaterial(new Color(1f, 0.75f, 0.3f), 5f, 0.5f);
                 // A glowing sheet slightly wider and deeper than the body, so only its rim shows,
                 // as a bright line around the top of the body.
-                Part(t, CubeMesh, gleam, new Vector3(0f, 0.2478f, 0f), no, new Vector3(0.444f, 0.006f, 0.324f));
+                Part(t, CubeMesh, gleam, new Vector3(0f, 0.2478f, 0f), noRot, new Vector3(0.444f, 0.006f, 0.324f));
             }
             else if (type == CrateType.Otaku)
             {
                 Material pink = GetMaterial(new Color(1f, 0.5f, 0.75f), 1.5f, 0.6f);
-                Transform heart = Pivot(t, "heart", new Vector3(-0.0792f, 0.154f, 0.172f), no);
-                Part(heart, SphereMesh, pink, new Vector3(-0.012f, 0.008f, 0f), no, new Vector3(0.03f, 0.03f, 0.008f));
-                Part(heart, SphereMesh, pink, new Vector3(0.012f, 0.008f, 0f), no, new Vector3(0.03f, 0.03f, 0.008f));
+                Transform heart = Pivot(t, "heart", new Vector3(-0.0792f, 0.154f, 0.172f), noRot);
+                Part(heart, SphereMesh, pink, new Vector3(-0.012f, 0.008f, 0f), noRot, new Vector3(0.03f, 0.03f, 0.008f));
+                Part(heart, SphereMesh, pink, new Vector3(0.012f, 0.008f, 0f), noRot, new Vector3(0.03f, 0.03f, 0.008f));
                 Part(heart, CubeMesh, pink, new Vector3(0f, -0.006f, 0f), Quaternion.Euler(0f, 0f, 45f), new Vector3(0.03f, 0.03f, 0.007f));
             }
             else if (type == CrateType.Wig)
             {
                 Material blue = GetMaterial(new Color(0.4f, 0.75f, 1f), 1.2f, 0.6f);
                 for (int i = 0; i < 5; i++)
-                    Part(t, CubeMesh, blue, new Vector3(-0.0192f + -0.09f + i * 0.015f, 0.14f, 0.172f), no,
+                    Part(t, CubeMesh, blue, new Vector3(-0.0192f + -0.09f + i * 0.015f, 0.14f, 0.172f), noRot,
                         new Vector3(0.006f, 0.05f, 0.006f));
-                Part(t, CubeMesh, blue, new Vector3(-0.0792f, 0.17f, 0.172f), no, new Vector3(0.08f, 0.015f, 0.007f));
+                Part(t, CubeMesh, blue, new Vector3(-0.0792f, 0.17f, 0.172f), noRot, new Vector3(0.08f, 0.015f, 0.007f));
             }
 
             foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true))
